@@ -1,0 +1,7 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+using System.Windows;
+
+namespace ImageEditLib
+{
+}

@@ -1,0 +1,12 @@
+namespace QuadaNor.Dialog
+{
+    public enum EnumStartAction
+    {
+        /// <summary>
+        /// Default 0 is StartFromCheckIn, the value an unset field takes.
+        /// </summary>
+        StartFromCheckIn = 0,
+        StartFromLastCheckIn,
+        StartFromLocalData
+    }
+}

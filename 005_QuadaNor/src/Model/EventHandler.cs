@@ -1,0 +1,7 @@
+namespace QuadaNor.Model
+{
+    /// <summary>
+    /// Raised as a download advances, with details in DownloadChangedEventArgs.
+    /// </summary>
+    public delegate void DownloadChangedEventHandler(object sender, DownloadChangedEventArgs e);
+}
