@@ -1,8 +1,6 @@
 using System.Windows;
 using System.Windows.Input;
 using QuadaNorLib;
-using QuadaNorLib.PackageDataSet;
-using QuadaNorLib.Util;
 
 namespace QuadaNor.Dialog {
     /// <summary>

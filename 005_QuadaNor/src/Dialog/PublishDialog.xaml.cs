@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Input;
 using QuadaNorLib;
-using QuadaNorLib.PackageDataSet;
 
 namespace QuadaNor.Dialog {
     /// <summary>

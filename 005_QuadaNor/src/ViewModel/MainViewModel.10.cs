@@ -18,7 +18,6 @@ using Newtonsoft.Json.Linq;
 using QuadaNor.Properties;
 using Resources = QuadaNor.Properties.Resources;
 using System.Runtime.CompilerServices;
-using QuadaNorLib.Util;
 using ImageEditLib;
 
 namespace QuadaNor.ViewModel {
