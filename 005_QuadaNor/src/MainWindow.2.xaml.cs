@@ -28,7 +28,6 @@ namespace QuadaNor {
     using Comm;
     using Comm.Enum;
     using Dialog;
-    using Microsoft.HockeyApp;
     using Microsoft.Win32;
     using Model;
     using Newtonsoft.Json.Linq;
@@ -53,7 +52,7 @@ namespace QuadaNor {
     using QuadaNorLib;
     using System.Runtime.InteropServices;
     using System.ComponentModel.Design;
-    using Hardcodet.Wpf.TaskbarNotification;
+    using H.NotifyIcon;
     /// <summary>
     /// Interaction logic for MainWindow.xaml
     /// </summary>

@@ -7,6 +7,11 @@ namespace QuadaNor.Dialog
         /// </summary>
         StartFromCheckIn = 0,
         StartFromLastCheckIn,
-        StartFromLocalData
+        StartFromLocalData,
+        /// <summary>
+        /// The same choice as StartFromLastCheckIn (StartDialog's "continue" option): the saved
+        /// check-in session is resumed.
+        /// </summary>
+        StartFromSameCheckIn = StartFromLastCheckIn
     }
 }

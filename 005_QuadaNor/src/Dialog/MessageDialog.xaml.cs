@@ -46,7 +46,7 @@ namespace QuadaNor.Dialog
         }
 
         /// <summary>
-        /// Casts the enum to int, so the enum values must stay 0 and 1 to match the switch in the
+        /// Casts the enum to int, so the enum values must stay 0, 1 and 2 to match the switch in the
         /// int constructor.
         /// </summary>
         public MessageDialog(Window owner, Comm.Enum.ErrorMessageType messageType, string errorNo = null, string title = null)
@@ -58,8 +58,9 @@ namespace QuadaNor.Dialog
         {
             InitializeComponent();
             this.Owner = _owner;
-            // Id 0 builds the network steps and id 1 the proxy login steps; any other id leaves
-            // the message empty but still sets the title and reports the error.
+            // Id 0 builds the network steps, id 1 the proxy login steps and id 2 the check-in
+            // failure; any other id leaves the message empty but still sets the title and reports
+            // the error.
             switch (id)
             {
                 case 0:
@@ -67,6 +68,9 @@ namespace QuadaNor.Dialog
                     break;
                 case 1:
                     buildNeedProxyAuthenticationMessage();
+                    break;
+                case 2:
+                    buildFailToCheckInMessage();
                     break;
                 default:
                     break;
@@ -138,6 +142,18 @@ namespace QuadaNor.Dialog
             });
             hyperlink.CommandParameter = hyperlink;
             messageText.Inlines.Add(hyperlink);
+        }
+
+        /// <summary>
+        /// For a check-in that failed for another reason than a missing network, a server error,
+        /// a rejected login or a proxy request; MainWindow tells those apart before.
+        /// </summary>
+        void buildFailToCheckInMessage()
+        {
+            messageText.Inlines.Add(new Run(Properties.Resources.MessageFailToCheckIn1));
+            messageText.Inlines.Add(new LineBreak());
+            messageText.Inlines.Add(new LineBreak());
+            messageText.Inlines.Add(new Run(Properties.Resources.MessageFailToCheckIn2));
         }
 
         private void  OK_Clicked(object sender, RoutedEventArgs e)

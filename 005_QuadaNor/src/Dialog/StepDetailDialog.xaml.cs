@@ -1,4 +1,4 @@
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using System;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
@@ -16,13 +16,12 @@ using System.Windows.Shapes;
 using QuadaNor.Properties;
 using System.IO;
 using QuadaNor.Model;
-using Ralbemex.ImageEditLib;
 using QuadaNor.ViewModel;
 using System.Windows.Interop;
 using System.Windows.Shell;
 using System.Windows.Threading;
 using QuadaNorLib;
-using static QuadaNor.Dialog.VideoState;
+using static QuadaNor.VideoState;
 
 namespace QuadaNor.Dialog
 {

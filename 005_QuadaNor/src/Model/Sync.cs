@@ -31,5 +31,6 @@ namespace QuadaNor.Model
         UpdatedInBoth,        
         DeletedInServer,
         DeletedInLocal,
+        CreatedAndDeletedInLocal,
     }
 }

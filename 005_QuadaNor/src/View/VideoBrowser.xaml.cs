@@ -7,10 +7,8 @@ using System.Windows.Media;
 using System.Windows.Navigation;
 using System.Windows.Threading;
 using QuadaNor.Model;
-using QuadaNor.File;
 using System.IO;
 using System.Security.Permissions;
-using QuadaNor.Global;
 
 namespace QuadaNor.View
 {

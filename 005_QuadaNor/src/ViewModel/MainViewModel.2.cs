@@ -1,4 +1,4 @@
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using ImageEditLib;
 using Microsoft.Office.Core;
 using Microsoft.Office.Interop.PowerPoint;

@@ -9,9 +9,7 @@ using QuadaNor.Model;
 using Newtonsoft.Json.Linq;
 using static System.Diagnostics.Debug;
 using System.Threading;
-using QuadaNor.Utility;
 using QuadaNorLib;
-using Microsoft.HockeyApp;
 
 namespace QuadaNor.ViewModel
 {

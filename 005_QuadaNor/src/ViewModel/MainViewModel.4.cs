@@ -8,7 +8,6 @@ using QuadaNor.ViewModel;
 using System.Linq;
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
-using QuadaNor.Util;
 using System.Text.RegularExpressions;
 using System.Net;
 using System.Windows.Threading;

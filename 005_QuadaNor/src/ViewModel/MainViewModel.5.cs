@@ -1,5 +1,4 @@
 using ImageEditLib;
-using Microsoft.HockeyApp;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

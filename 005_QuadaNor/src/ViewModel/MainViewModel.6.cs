@@ -2,8 +2,6 @@ using System.Threading;
 using Newtonsoft.Json.Linq;
 using QuadaNor.Dialog;
 using QuadaNor.Model;
-using QuadaNor.Operation;
-using QuadaNor.Utility;
 
 namespace QuadaNor.ViewModel
 {

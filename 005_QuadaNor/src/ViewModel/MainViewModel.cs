@@ -11,7 +11,6 @@ using System.ComponentModel;
 
 using QuadaNor.Dialog;
 using QuadaNor.Properties;
-using QuadaNor.Converter;
 using QuadaNorLib;
 using QuadaNor.Model;
 

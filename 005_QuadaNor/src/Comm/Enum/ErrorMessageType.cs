@@ -6,6 +6,7 @@ namespace QuadaNor.Comm.Enum
     public enum ErrorMessageType
     {
         NetworkError,
-        NeedProxyAuthentication
+        NeedProxyAuthentication,
+        FailToCheckIn
     }
 }
