@@ -87,4 +87,48 @@ namespace Microsoft.Office.Interop.PowerPoint
 		[DispId(2039), MethodImpl(MethodImplOptions.InternalCall)]
 		void Close();
 	}
+
+	/// <summary>
+	/// Common base of PowerPoint's collections; the members used are declared on each collection.
+	/// </summary>
+	[ComImport, Guid("91493450-5A91-11CF-8700-00AA0060263B"), TypeIdentifier]
+	public interface Collection : IEnumerable
+	{
+	}
+
+	/// <summary>
+	/// What Presentations.Open returns and foreach yields; every member comes from _Presentation.
+	/// </summary>
+	[ComImport, Guid("9149349D-5A91-11CF-8700-00AA0060263B"), TypeIdentifier]
+	public interface Presentation : _Presentation
+	{
+	}
+
+	/// <summary>
+	/// The object `new Application()` returns; CoClass sends the new to ApplicationClass, so the
+	/// runtime starts PowerPoint (or attaches to the running one) by its class id.
+	/// </summary>
+	[ComImport, Guid("91493442-5A91-11CF-8700-00AA0060263B"), CoClass(typeof(ApplicationClass)), TypeIdentifier]
+	public interface Application : _Application
+	{
+	}
+
+	/// <summary>
+	/// PowerPoint.Application's class id as PowerPoint's type library registers it; the
+	/// constructor of a ComImport class is CoCreateInstance.
+	/// </summary>
+	[ComImport, Guid("91493441-5A91-11CF-8700-00AA0060263B"), ClassInterface(ClassInterfaceType.None)]
+	public class ApplicationClass
+	{
+	}
+
+	/// <summary>
+	/// Only the default (SaveAs's default argument) and PDF are declared.
+	/// </summary>
+	[TypeIdentifier("91493440-5a91-11cf-8700-00aa0060263b", "Microsoft.Office.Interop.PowerPoint.PpSaveAsFileType")]
+	public enum PpSaveAsFileType
+	{
+		ppSaveAsDefault = 11,
+		ppSaveAsPDF = 32
+	}
 }

@@ -77,4 +77,39 @@ namespace Microsoft.Office.Interop.Word
         [MethodImpl(MethodImplOptions.InternalCall), DispId(0x238)]
         void SaveAs2([Optional, In, MarshalAs(UnmanagedType.Struct)] ref object FileName, [Optional, In, MarshalAs(UnmanagedType.Struct)] ref object FileFormat, [Optional, In, MarshalAs(UnmanagedType.Struct)] ref object LockComments, [Optional, In, MarshalAs(UnmanagedType.Struct)] ref object Password, [Optional, In, MarshalAs(UnmanagedType.Struct)] ref object AddToRecentFiles, [Optional, In, MarshalAs(UnmanagedType.Struct)] ref object WritePassword, [Optional, In, MarshalAs(UnmanagedType.Struct)] ref object ReadOnlyRecommended, [Optional, In, MarshalAs(UnmanagedType.Struct)] ref object EmbedTrueTypeFonts, [Optional, In, MarshalAs(UnmanagedType.Struct)] ref object SaveNativePictureFormat, [Optional, In, MarshalAs(UnmanagedType.Struct)] ref object SaveFormsData, [Optional, In, MarshalAs(UnmanagedType.Struct)] ref object SaveAsAOCELetter, [Optional, In, MarshalAs(UnmanagedType.Struct)] ref object Encoding, [Optional, In, MarshalAs(UnmanagedType.Struct)] ref object InsertLineBreaks, [Optional, In, MarshalAs(UnmanagedType.Struct)] ref object AllowSubstitutions, [Optional, In, MarshalAs(UnmanagedType.Struct)] ref object LineEnding, [Optional, In, MarshalAs(UnmanagedType.Struct)] ref object AddBiDiMarks, [Optional, In, MarshalAs(UnmanagedType.Struct)] ref object CompatibilityMode);
     }
+
+    /// <summary>
+    /// The object `new Application()` returns; CoClass sends the new to ApplicationClass, so the
+    /// runtime starts Word (or attaches to a running Word) by its class id.
+    /// </summary>
+    [ComImport, Guid("00020970-0000-0000-C000-000000000046"), CoClass(typeof(ApplicationClass)), TypeIdentifier]
+    public interface Application : _Application
+    {
+    }
+
+    /// <summary>
+    /// Word.Application's class id as Word's type library registers it; a ComImport class has no
+    /// members of its own, its constructor is CoCreateInstance.
+    /// </summary>
+    [ComImport, Guid("000209FF-0000-0000-C000-000000000046"), ClassInterface(ClassInterfaceType.None)]
+    public class ApplicationClass
+    {
+    }
+
+    /// <summary>
+    /// What Documents.Open returns and foreach yields; every member comes from _Document.
+    /// </summary>
+    [ComImport, Guid("0002096B-0000-0000-C000-000000000046"), TypeIdentifier]
+    public interface Document : _Document
+    {
+    }
+
+    /// <summary>
+    /// Only the PDF format is declared; it goes to SaveAs2 as FileFormat.
+    /// </summary>
+    [TypeIdentifier("00020905-0000-0000-c000-000000000046", "Microsoft.Office.Interop.Word.WdSaveFormat")]
+    public enum WdSaveFormat
+    {
+        wdFormatPDF = 17
+    }
 }
