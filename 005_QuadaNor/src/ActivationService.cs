@@ -12,7 +12,7 @@ namespace QuadaNor
     /// further use once the second copy has started (its only option, /Reset, ends that copy
     /// before it gets here), so they are only traced.
     /// </summary>
-    class ActivationService : IActivateWindow
+    public class ActivationService : IActivateWindow
     {
         private const int SW_RESTORE = 9;
 
