@@ -32,9 +32,9 @@ namespace QuadaNor.Tests
             using (var service = new Collector())
             {
                 CommGoogleService.Server = service.Url;
-                CommServiceResult one = CommGoogleService.getSvc().Send("GooglrAnalytics", Event("cat 1", "act", "label", 5));
+                var one = CommGoogleService.getSvc().Send("GooglrAnalytics", Event("cat 1", "act", "label", 5));
                 service.Status = 503;
-                CommServiceResult batch = CommGoogleService.getSvc().SendBatch("GooglrAnalytics", new[] { Event("cat", "a1"), Event("cat", "a2") });
+                var batch = CommGoogleService.getSvc().SendBatch("GooglrAnalytics", new[] { Event("cat", "a1"), Event("cat", "a2") });
 
                 Assert.Equal(HttpStatusCode.OK, one.statusCode);
                 Assert.Equal(HttpStatusCode.ServiceUnavailable, batch.statusCode);
@@ -48,7 +48,7 @@ namespace QuadaNor.Tests
                 Assert.Equal(new[] { "a1", "a2" }, service.Requests[1].Value.Split('\n').Select(line => Fields(line)["ea"]));
             }
             // Nothing listens any more: the failure is reported, not thrown.
-            CommServiceResult refused = CommGoogleService.getSvc().Send("GooglrAnalytics", Event("cat", "act"));
+            var refused = CommGoogleService.getSvc().Send("GooglrAnalytics", Event("cat", "act"));
             Assert.NotEqual(HttpStatusCode.OK, refused.statusCode);
             Assert.NotNull(refused.ex);
         }
