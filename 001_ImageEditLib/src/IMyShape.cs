@@ -51,9 +51,13 @@ namespace ImageEditLib
         Text,
         Default,
         Group,
+        Hand,
         /// <summary>
         /// Max comes after every real tool.
         /// </summary>
-        Max
+        Max,
+        // Upper-case spellings used by QuadaNor: aliases with the same values.
+        TEXT = Text, RECT = Rect, RECTFILL = Rectfill, CIRCLE = Circle, CIRCLEFILL = Circlefill, LINE = Line, ARROW = Arrow,
+        SPOTRECT = Spotrect, SPOTCIRCLE = Spotcircle, MOSAIC = Shade, GROUP = Group, HAND = Hand
     }
 }
