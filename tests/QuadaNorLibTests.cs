@@ -11,6 +11,9 @@ using Xunit;
 
 namespace QuadaNor.Tests
 {
+    // QuadaNor.dll has a CommServiceResult too, and the enclosing namespace QuadaNor wins over the usings above.
+    using CommServiceResult = QuadaNorLib.CommServiceResult;
+
     /// <summary>
     /// The analytics queue and sender of QuadaNorLib. Hits are made with the parameterless
     /// constructors: the others take a WPF Window, which Mono lacks. For the same reason the

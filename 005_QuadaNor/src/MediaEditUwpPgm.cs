@@ -113,6 +113,7 @@ namespace QuadaNor
                 err = sbErr.ToString();
                 sbLog = null;
                 sbErr = null;
+                process.WaitForExit();
                 ExitCode = process.ExitCode;
                 // Progress is set to 100 even when the exit code shows failure, so callers must
                 // check ExitCode and Exception.

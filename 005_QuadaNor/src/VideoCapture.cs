@@ -268,6 +268,7 @@ namespace QuadaNor
             {
                 bool ffmpeg_bug = false;
                 // Reading ExitCode needs the process to have exited.
+                process.WaitForExit();
                 if (process.ExitCode != 0)
                 {
                     foreach (string l in sbLog.ToString().Split('\n'))

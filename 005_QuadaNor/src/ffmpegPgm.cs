@@ -155,6 +155,7 @@ namespace QuadaNor {
             } catch (Exception ex) {
                 this.Exception = ex;
             } finally {
+                this.process.WaitForExit();
                 // The next step starts only on exit code 0 without an abort. Any failure ends the
                 // whole sequence with that step's exit code and index.
                 if (this.multiSteps) {

@@ -104,6 +104,7 @@ namespace QuadaNor
                 sbErr = null;
                 // Reading the exit code after end of stream assumes the process has exited or soon
                 // will.
+                process.WaitForExit();
                 ExitCode = process.ExitCode;
                 Progress = 100;
                 DoneOfSteps = 1;

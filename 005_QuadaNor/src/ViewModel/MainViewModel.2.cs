@@ -583,10 +583,10 @@ namespace QuadaNor.ViewModel
                     if(dlg.ShowDialog()==true)
                     {
                         password = dlg.Password;
-                        // Backslashes are escaped first and quotes second. Done the other way
-                        // round, the backslash added before each quote would be doubled again and
-                        // break the quoting of the -password argument.
-                        password = password.Replace("\\", "\\\\");
+                        // Backslashes count on the command line only before a quote, so only runs
+                        // before a quote or the closing quote (the end) are doubled, first; then
+                        // each quote is escaped. Doubling every backslash changes the password.
+                        password = System.Text.RegularExpressions.Regex.Replace(password, @"(\\+)(?=""|\z)", "$1$1");
                         password = password.Replace("\"", "\\\"");
 
                         busyDialog = new BusyDialog(View, Properties.Resources.ImportConvertPdfCheck, (lss, ldd) => {
