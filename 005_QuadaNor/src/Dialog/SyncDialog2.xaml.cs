@@ -69,7 +69,7 @@ namespace QuadaNor.Dialog
         /// itself when the handler finishes. When infinite is true, the bar is indeterminate and
         /// the percent text is hidden.
         /// </summary>
-        public SyncDialog2(Window _owner, Object _doWorkParam, DoWorkEventHandler handler, string title = null, bool hideDetail = false, bool infinite = false)
+        public SyncDialog2(Window _owner, Object _doWorkParam, DoWorkEventHandler handler, string title = null, bool hideDetail = false, bool infinite = false, bool isCancel = false, bool isShowFailedMessage = false)
         {
             InitializeComponent();
             Owner = _owner;

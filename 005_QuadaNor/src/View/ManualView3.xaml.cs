@@ -464,7 +464,7 @@ namespace QuadaNor.View
             }
             else
             {
-                DragDropData.CreateOverAdorner(e.OriginalSource as DependencyObject, itemsControl);
+                DragDropData.CreateOverAdorner(e.OriginalSource as DependencyObject, itemsControl, false);
             }
             return;
         }

@@ -75,7 +75,7 @@ namespace QuadaNor.ViewModel
                 }
 
                 // - Publish
-                publishManualResult = CommService.getSvc().PublishContent(publishedManual, false, notifyPublishing, notifyPublishing, null);
+                publishManualResult = CommService.getSvc().PublishContent(publishedManual, publishLimited, notifyPublishing, notifyPublishing, null);
                 if (isResultOK(publishManualResult))
                 {
                     JObject r = IxranexBaseModel.getJObject(publishManualResult.response);
@@ -248,11 +248,13 @@ namespace QuadaNor.ViewModel
         // Publish( have interaction with user )
         // </summary>
         // <param name="m"></param>
+        private bool publishLimited;
         private void publish2(IxranexManual m, bool limited = false)
         {
             // Set before the null check so DoPublish2Work sees the manual being published; the
             // early returns below leave it set, and only the full path clears it.
             publishedManual = m;
+            publishLimited = limited;
             if (m == null)
                 return;
 
