@@ -11,6 +11,9 @@ using Xunit;
 
 namespace QuadaNor.Tests
 {
+    // This project also references QuadaNor, whose own CommServiceResult would win inside this namespace.
+    using CommServiceResult = QuadaNorLib.CommServiceResult;
+
     /// <summary>
     /// The analytics queue and sender of QuadaNorLib. Hits are made with the parameterless
     /// constructors: the others take a WPF Window, which Mono lacks. For the same reason the
