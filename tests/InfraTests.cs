@@ -3,6 +3,8 @@ using System.IO;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
+using ImageEditLib;
+using Newtonsoft.Json;
 using QuadaNor;
 using Xunit;
 
@@ -47,6 +49,29 @@ namespace QuadaNor.Tests
             {
                 File.Delete(file);
             }
+        }
+    
+
+        // A marking string read back as ImageEditWindow reads it: each mark becomes the shape class its
+        // "type" names, groups keep their members, and writing it again gives the same string.
+        [Fact]
+        public void MarkingStringReadsBackIntoItsShapeClasses()
+        {
+            string marking = "{\"trim\":[0.0,0.0,640.0,480.0],\"rotate\":90,\"marks\":["
+                + "{\"font-family\":\"Meiryo\",\"string\":\"Step 1\",\"strokewidth\":12,\"color1\":\"red\",\"color2\":\"white\",\"size\":24,\"linedashed\":false,\"type\":\"text\",\"coords\":[10.0,20.0]},"
+                + "{\"size\":8,\"alpha\":0.6,\"type\":\"spotlight_circle\",\"coords\":[1.0,2.0,30.0,40.0]},"
+                + "{\"members\":[{\"color1\":\"blue\",\"color2\":null,\"size\":4,\"linedashed\":true,\"type\":\"arrow\",\"coords\":[0.0,0.0,5.0,5.0]},"
+                + "{\"size\":12,\"type\":\"_shade_\",\"coords\":[3.0,3.0,9.0,9.0]}],\"type\":\"_group_\",\"coords\":[0.0,0.0,9.0,9.0]}]}";
+
+            var read = JsonConvert.DeserializeObject<IxranexMarking>(marking, new JsonShapeConverter());
+
+            var text = Assert.IsType<IxranexShapeText>(read.marks[0]);
+            Assert.Equal("Step 1", text._string);
+            Assert.Equal(0.6, Assert.IsType<IxranexShapeSpotCircle>(read.marks[1]).alpha);
+            var group = Assert.IsType<IxranexShapeGroup>(read.marks[2]);
+            Assert.True(Assert.IsType<IxranexShapeArrow>(group.members[0]).linedashed);
+            Assert.Equal(12, Assert.IsType<IxranexShapeMosaic>(group.members[1]).size);
+            Assert.Equal(marking, JsonConvert.SerializeObject(read));
         }
     }
 }
