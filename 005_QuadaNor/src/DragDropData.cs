@@ -140,10 +140,10 @@ namespace QuadaNor
         public static string[] pict_ext = new string[] { ".bmp", ".jpg", ".jpeg", ".png"};
         public static string[] video_ext = new string[] { ".avi", ".m4v", ".mp4", ".mov", ".qt" }; 
         /// <summary>
-        /// Empty, so audio extension checks and CheckDragDropDataForAudio return false for every
-        /// file.
+        /// The audio files the program makes steps and clips of: .mp3 (selectPictureAndVideo names
+        /// the audio of a chosen file mp3) and .wav (TestWindow uploads voice1.wav with CreateAudio).
         /// </summary>
-        public static string[] audio_ext = new string[0];
+        public static string[] audio_ext = new string[] { ".mp3", ".wav" };
 
         /// <summary>
         /// This also includes ".pdf", so IsOfficeFileExtension is true for PDFs as well as Word and

@@ -429,6 +429,7 @@ namespace QuadaNor {
             keyHooked = true;
             vm.PrintKey = key;
             IxranexCacheMgr.Initialized = true;
+            vm.startBackgroundChecks();
         }
         private void HandleDtaUserGroupUpdate(bool dta = false, int userId = 0, int groupId = 0) {
             var thread = new System.Threading.Thread(vm.DtaUserGroupUpdate);

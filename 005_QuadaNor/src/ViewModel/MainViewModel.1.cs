@@ -1,8 +1,10 @@
 using System;
 using System.Net.NetworkInformation;
 using System.Reflection;
+using System.Threading;
 using System.Windows;
 using System.Windows.Input;
+using QuadaNor.Dialog;
 using QuadaNor.Model;
 
 namespace QuadaNor.ViewModel
@@ -313,6 +315,28 @@ namespace QuadaNor.ViewModel
             }
         }
 
+        // Set once the background checks run; they run until the program ends.
+        private bool backgroundChecksStarted = false;
+
+        /// <summary>
+        /// Starts SessionCheck, NetworkCheck and cachedCheck on background threads, once, at the
+        /// first check in; a later check in finds them running.
+        /// </summary>
+        internal void startBackgroundChecks()
+        {
+            if (backgroundChecksStarted)
+            {
+                return;
+            }
+            backgroundChecksStarted = true;
+            foreach (ThreadStart check in new ThreadStart[] { SessionCheck, NetworkCheck, cachedCheck })
+            {
+                Thread thread = new Thread(check);
+                thread.IsBackground = true;
+                thread.Start();
+            }
+        }
+
         #endregion
 
         #region local data, sync, upload and publish
@@ -406,9 +430,74 @@ namespace QuadaNor.ViewModel
         private ICommand reloadImageAll;
         private ICommand crashImages;
         private ICommand crashCommand;
+        private ICommand settingsCommand;
+        private ICommand syncCommand;
+        private ICommand selectPicturesCommand;
+        private ICommand addStepCommand;
+        private ICommand uploadCommand;
+        private ICommand stepDeleteCommand;
 
         // Never set: the crash test (crash2) relies on showing it failing.
         private Window crashW;
+
+        public ICommand SettingsCommand
+        {
+            get { return settingsCommand ?? (settingsCommand = new RelayCommand(() =>
+                    {
+                        settings();
+                    })); }
+        }
+
+        public ICommand SyncCommand
+        {
+            get { return syncCommand ?? (syncCommand = new RelayCommand(() =>
+                    {
+                        Sync2();
+                    })); }
+        }
+
+        public ICommand SelectPicturesCommand
+        {
+            get { return selectPicturesCommand ?? (selectPicturesCommand = new RelayCommand(() =>
+                    {
+                        selectPictures();
+                    })); }
+        }
+
+        /// <summary>
+        /// A new step of the open manual, made in StepDetailDialog's create mode; it joins the
+        /// manual's steps only when the dialog is confirmed.
+        /// </summary>
+        public ICommand AddStepCommand
+        {
+            get { return addStepCommand ?? (addStepCommand = new RelayCommand(() =>
+                    {
+                        IxranexStep step = new IxranexStep(SelectedManual);
+                        StepDetailDialog sdialog = new StepDetailDialog(View, step, StepDetailDialog.DetailType.Create);
+                        if (sdialog.ShowDialog() == true)
+                        {
+                            Steps.Add(step);
+                        }
+                        View.GaSendScreenName();
+                    })); }
+        }
+
+        public ICommand UploadCommand
+        {
+            get { return uploadCommand ?? (uploadCommand = new RelayCommand<object>(arg =>
+                    {
+                        uploadManual2(arg as IxranexManual);
+                    })); }
+        }
+
+        // The parameter is the ListBoxItem of the step or clip, as the list templates hand it.
+        public ICommand StepDeleteCommand
+        {
+            get { return stepDeleteCommand ?? (stepDeleteCommand = new RelayCommand<object>(arg =>
+                    {
+                        stepDelete(arg);
+                    })); }
+        }
 
         #endregion
     }
