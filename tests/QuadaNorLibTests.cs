@@ -16,9 +16,9 @@ namespace QuadaNor.Tests
 
     /// <summary>
     /// The analytics queue and sender of QuadaNorLib. Hits are made with the parameterless
-    /// constructors: the others take a WPF Window, which Mono lacks. For the same reason the
-    /// tracker's StoreData/RestoreData (Json.NET reads every constructor of the hit classes)
-    /// can't run here. The tracker reads Screen.PrimaryScreen, so these run under xvfb-run.
+    /// constructors: the others take a WPF Window, which Mono lacks (stubs/PresentationFramework
+    /// only lets Json.NET resolve the type when it stores and restores hits). The tracker reads
+    /// Screen.PrimaryScreen, so these run under xvfb-run.
     /// </summary>
     public class QuadaNorLibTests
     {
@@ -87,6 +87,35 @@ namespace QuadaNor.Tests
             {
                 GoogleAnalyticsTracker.GoogleAnalyticsInterval1 = 60;
                 GoogleAnalyticsTracker.GoogleAnalyticsInterval2 = 300;
+            }
+        }
+
+        // What App does at exit and at the next start: the unsent hits go to a file and come back
+        // with their types and fields.
+        [Fact]
+        public void StoredHitsAreRestoredWithTheirTypes()
+        {
+            string file = Path.GetTempFileName();
+            try
+            {
+                var tracker = new GoogleAnalyticsTracker();
+                Queue(tracker).Add(Event("cat", "act", "label", 7));
+                Queue(tracker).Add(new GoogleAnalyticsScreenView { HitType = "screenview", timestamp = DateTime.UtcNow, ClientID = "client", ScreenName = "MainWindow" });
+                tracker.StoreData(file);
+
+                var restored = new GoogleAnalyticsTracker();
+                restored.RestoreData(file);
+
+                GoogleAnalyticsQueue queue = Queue(restored);
+                Assert.Equal(2, queue.Count);
+                var hit = Assert.IsType<GoogleAnalyticsEvent>(queue[0]);
+                Assert.Equal("label", hit.EventLabel);
+                Assert.Equal(7, hit.EventValue);
+                Assert.Equal("MainWindow", Assert.IsType<GoogleAnalyticsScreenView>(queue[1]).ScreenName);
+            }
+            finally
+            {
+                File.Delete(file);
             }
         }
 
