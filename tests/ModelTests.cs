@@ -93,6 +93,23 @@ namespace QuadaNor.Tests
             Assert.False(back.IsDirty2);
         }
 
+        // The offline data's Manuals file read back as loadVmData does it (a bare array, then
+        // ClearDirty on the list): a cover edited before the save must still be sent by the sync.
+        [Fact]
+        public void CoverEditSurvivesTheLocalDataLoad()
+        {
+            IxranexManual manual = new IxranexManual(JObject.Parse("{" + Cover + ", " + Steps + "}"));
+            manual.Title = "Cover edited";
+            JArray saved = new JArray(IxranexStep.toJObject(manual));
+
+            ManualCollection manuals = new ManualCollection(IxranexManual.getManuals(JArray.Parse(saved.ToString()),
+                true, ImagePriority.None, ImagePriority.None, ImagePriority.None));
+            manuals.ClearDirty();
+
+            Assert.Equal("Cover edited", manuals[0].Title);
+            Assert.True(manuals[0].IsDirty2);
+        }
+
         // The sync list rests on these: a step not on the server yet is dirty whatever was
         // cleared, the sync item's type follows the model (a manual is a Cover only when asked),
         // and clearing the manual leaves a step's own change for the next sync.

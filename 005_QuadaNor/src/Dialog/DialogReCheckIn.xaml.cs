@@ -20,23 +20,21 @@ namespace QuadaNor.Dialog
             txtCheckInID.Text = Settings.Default.LastCheckInID;
         }
 
-        public string GroupID
-        {
-            get { return txtGroupID.Text; }
-        }
+        /// <summary>
+        /// Taken from the fields when Check in is pressed: the caller reads them on its worker
+        /// thread, where the controls cannot be read.
+        /// </summary>
+        public string GroupID { get; private set; }
 
-        public string CheckInID
-        {
-            get { return txtCheckInID.Text; }
-        }
+        public string CheckInID { get; private set; }
 
-        public string Password
-        {
-            get { return pwdPassword.Password; }
-        }
+        public string Password { get; private set; }
 
         private void OK_Click(object sender, RoutedEventArgs e)
         {
+            GroupID = txtGroupID.Text;
+            CheckInID = txtCheckInID.Text;
+            Password = pwdPassword.Password;
             ret = true;
             DialogResult = true;
         }

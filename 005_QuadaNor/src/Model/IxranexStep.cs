@@ -306,6 +306,11 @@ namespace QuadaNor.Model
             }
         }
 
+        internal void stepNoChanged()
+        {
+            RaisePropertyChanged("StepNo");
+        }
+
         protected override void OnEdited()
         {
             lastedit = DateTime.UtcNow;

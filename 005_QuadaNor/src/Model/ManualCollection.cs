@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Collections.Specialized;
 
 namespace QuadaNor.Model
 {
@@ -31,16 +32,22 @@ namespace QuadaNor.Model
             return null;
         }
 
+        protected override void OnCollectionChanged(NotifyCollectionChangedEventArgs e)
+        {
+            base.OnCollectionChanged(e);
+            IsDirty = true;
+        }
+
         /// <summary>
-        /// Clears each manual's own change flag, so manuals just loaded or upgraded do not count
-        /// as unsaved edits. Steps keep their flags.
+        /// The list's membership changed since ClearDirty, as for ClipCollection and
+        /// StepCollection. The manuals keep their own flags: the local data saves them, and the
+        /// sync sends the manuals they mark once that data is read back.
         /// </summary>
+        public bool IsDirty { get; private set; }
+
         public void ClearDirty()
         {
-            foreach (IxranexManual manual in this)
-            {
-                manual.ClearDirty();
-            }
+            IsDirty = false;
         }
     }
 }

@@ -30,6 +30,12 @@ namespace QuadaNor.Model
         protected override void OnCollectionChanged(NotifyCollectionChangedEventArgs e)
         {
             base.OnCollectionChanged(e);
+            // A step's number is its position here, which an insert, removal or move shifts for
+            // the steps after it; the step lists show the number.
+            foreach (IxranexStep step in this)
+            {
+                step.stepNoChanged();
+            }
             if (dirtyTracking)
             {
                 isDirty = true;

@@ -3,6 +3,7 @@ using System.Net.NetworkInformation;
 using System.Reflection;
 using System.Threading;
 using System.Windows;
+using System.Windows.Data;
 using System.Windows.Input;
 using QuadaNor.Dialog;
 using QuadaNor.Model;
@@ -31,6 +32,12 @@ namespace QuadaNor.ViewModel
             StepDeleted = new StepCollection();
             ClipDeleted = new ClipCollection();
             aManual = new aNewManual();
+
+            // The sync worker adds and removes manuals and clips, and replaces the open manual's
+            // steps, on its own thread. WPF takes such changes over to the window's thread only for
+            // lists registered on that thread before the window binds them.
+            BindingOperations.EnableCollectionSynchronization(Manuals, listsLock);
+            BindingOperations.EnableCollectionSynchronization(clipboards, listsLock);
 
             // Windows' view of the network is taken as the first guess. NetworkCheck then asks the
             // server, but only while Windows reports a network.
@@ -133,7 +140,11 @@ namespace QuadaNor.ViewModel
 
         public ManualCollection Manuals { get; private set; }
 
-        // The steps of the selected manual, or null when no manual is open.
+        // The lock WPF takes when it reads the bound lists that the sync worker changes.
+        private readonly object listsLock = new object();
+
+        // The steps of the selected manual, or null when no manual is open. They are set on the
+        // window's thread, and registered like the other bound lists.
         private StepCollection steps;
         public StepCollection Steps
         {
@@ -142,6 +153,10 @@ namespace QuadaNor.ViewModel
             {
                 if (steps != value)
                 {
+                    if (value != null)
+                    {
+                        BindingOperations.EnableCollectionSynchronization(value, listsLock);
+                    }
                     steps = value;
                     RaisePropertyChanged("Steps");
                 }
