@@ -119,5 +119,20 @@ namespace QuadaNor.Tests
             Assert.Equal(SyncItemType.Step, new SyncItem(root, SyncOpType.DeletedInLocal, null, manual.Steps[1]).ItemType);
             Assert.Equal(SyncItemType.Audio, new SyncItem(root, SyncOpType.CreatedInLocal, manual.Steps[0].Audio).ItemType);
         }
+
+        // Steps reordered by drag and drop: the step numbers the lists show follow.
+        [Fact]
+        public void MovingAStepRenumbersTheOthers()
+        {
+            IxranexManual manual = new IxranexManual(JObject.Parse("{" + Cover + ", " + Steps + "}"));
+            IxranexStep first = manual.Steps[0];
+            bool renumbered = false;
+            first.PropertyChanged += (s, e) => renumbered |= e.PropertyName == "StepNo";
+
+            manual.Steps.Move(manual.Steps.Count - 1, 0);
+
+            Assert.True(renumbered);
+            Assert.Equal(2, first.StepNo);
+        }
     }
 }

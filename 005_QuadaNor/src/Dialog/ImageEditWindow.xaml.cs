@@ -1100,9 +1100,9 @@ namespace QuadaNor.Dialog
 
         private void Shade_Click(object sender, RoutedEventArgs e)
         {
-            // Children 0 and 1 are not marks, so a count of 2 or more means at least one mosaic is
+            // Children 0 and 1 are not marks, so a count above 2 means at least one mosaic is
             // present. Otherwise the image is left untouched.
-            if (myShadeCanvas.Children.Count >= 2)
+            if (myShadeCanvas.Children.Count > 2)
             {
                 DrawingVisual dv = new DrawingVisual();
                 DrawingContext dc = dv.RenderOpen();

@@ -24,6 +24,9 @@ namespace QuadaNor.Dialog
 
         private void Window_ContentRendered(object sender, EventArgs e)
         {
+            // The browser is a native window drawn over the media element in the same cell, so it
+            // starts hidden; playing the server's copy (startCloud) shows it again.
+            videoBrowser.webBrowser.Visibility = Visibility.Hidden;
             videoBrowser.start();
         }
 

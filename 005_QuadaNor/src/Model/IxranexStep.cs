@@ -306,6 +306,14 @@ namespace QuadaNor.Model
             }
         }
 
+        /// <summary>
+        /// Raised by the manual's StepCollection when its steps change, so a shown StepNo follows.
+        /// </summary>
+        internal void stepNoChanged()
+        {
+            RaisePropertyChanged("StepNo");
+        }
+
         protected override void OnEdited()
         {
             lastedit = DateTime.UtcNow;

@@ -30,6 +30,11 @@ namespace QuadaNor.Model
         protected override void OnCollectionChanged(NotifyCollectionChangedEventArgs e)
         {
             base.OnCollectionChanged(e);
+            // Any add, removal or move can change the position of every step.
+            foreach (IxranexStep step in this)
+            {
+                step.stepNoChanged();
+            }
             if (dirtyTracking)
             {
                 isDirty = true;

@@ -17,6 +17,9 @@ namespace QuadaNor.Video
         private VideoEdit.MediaplayerState state;
         private MediaPlayer mediaPlayer;
         private DispatcherTimer timer;
+        // Set while the window handles the opened tick: a dialog it shows there (an over-spec
+        // video) runs a nested message loop in which the timer goes on ticking.
+        private bool openedTickRunning;
 
         private string videoFileName;
         private int videoWidth, videoHeight;
@@ -306,13 +309,25 @@ namespace QuadaNor.Video
         {
             if (state == VideoEdit.MediaplayerState.opened)
             {
-                opened();
-                if (TimerTick != null)
+                if (openedTickRunning)
                 {
-                    TimerTick(this, e);
+                    return;
                 }
-                // The window has drawn the first frame and the timeline in its opened tick.
-                State = VideoEdit.MediaplayerState.paused;
+                openedTickRunning = true;
+                try
+                {
+                    opened();
+                    if (TimerTick != null)
+                    {
+                        TimerTick(this, e);
+                    }
+                    // The window has drawn the first frame and the timeline in its opened tick.
+                    State = VideoEdit.MediaplayerState.paused;
+                }
+                finally
+                {
+                    openedTickRunning = false;
+                }
                 return;
             }
             if (TimerTick != null)
