@@ -68,6 +68,17 @@ namespace ImageEditLib{
 
 		}
 
+		/// <summary>
+		/// The Width x Height box shrunk by half the stroke on each side, so the stroke is drawn
+		/// inside the box that the adorner, the tools and the marking use.
+		/// </summary>
+		protected Rect getInnerRect(){
+			double w=double.IsNaN(Width) ? 0.0 : Width;
+			double h=double.IsNaN(Height) ? 0.0 : Height;
+			double t=GetStrokeThickness();
+			return new Rect(t/2,t/2,Math.Max(w-t,0.0),Math.Max(h-t,0.0));
+		}
+
 		protected Pen GetPen(){
 			if(this.IsPenNoOp){
 				return null;

@@ -74,43 +74,25 @@ namespace QuadaNor
             return container.PointFromScreen(screenPoint);
         }
 
+        // The bound collection when the list has one, else the list's own items.
+        private static IList items(ItemsControl itemsControl)
+        {
+            return itemsControl.ItemsSource as IList ?? itemsControl.Items;
+        }
+
         public static void AddItem(this ItemsControl itemsControl, object item)
         {
-            var list = itemsControl.ItemsSource as IList;
-            if (list != null)
-            {
-                list.Add(item);
-            }
-            else
-            {
-                itemsControl.Items.Add(item);
-            }
+            items(itemsControl).Add(item);
         }
 
         public static void InsertItemAt(this ItemsControl itemsControl, int index, object item)
         {
-            var list = itemsControl.ItemsSource as IList;
-            if (list != null)
-            {
-                list.Insert(index, item);
-            }
-            else
-            {
-                itemsControl.Items.Insert(index, item);
-            }
+            items(itemsControl).Insert(index, item);
         }
 
         public static void RemoveItem(this ItemsControl itemsControl, object item)
         {
-            var list = itemsControl.ItemsSource as IList;
-            if (list != null)
-            {
-                list.Remove(item);
-            }
-            else
-            {
-                itemsControl.Items.Remove(item);
-            }
+            items(itemsControl).Remove(item);
         }
     }
 }

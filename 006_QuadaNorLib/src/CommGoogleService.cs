@@ -123,27 +123,7 @@ namespace QuadaNorLib
 
 		public CommServiceResult Send(string serviceName, GoogleAnalyticsBase hit)
 		{
-			CommServiceResult outcome = new CommServiceResult(serviceName);
-			try
-			{
-				using(var httpClient = getMyHttpClient())
-				{
-					// Content
-					StringContent content = new StringContent(getPayload(hit), Encoding.UTF8, MediaTypeForm);
-					// Post
-					Task<HttpResponseMessage> t1 = httpClient.PostAsync(Server + COLLECT, content);
-					doPost(t1, outcome);
-					traceOutcome(outcome);
-					return outcome;
-				}
-			}
-			catch(Exception ex)
-			{
-				outcome.timeFinish = DateTime.Now;
-				outcome.ex = ex;
-				try { Trace.TraceError(outcome.ToString()); } catch { }
-				return outcome;
-			}
+			return post(serviceName, COLLECT, () => getPayload(hit));
 		}
 
 		/// <summary>
@@ -152,20 +132,32 @@ namespace QuadaNorLib
 		/// </summary>
 		public CommServiceResult SendBatch(string serviceName, GoogleAnalyticsBase[] hits)
 		{
+			return post(serviceName, BATCH, () =>
+			{
+				List<string> lines = new List<string>();
+				foreach(GoogleAnalyticsBase hit in hits)
+				{
+					lines.Add(getPayload(hit));
+				}
+				return string.Join("\n", lines);
+			});
+		}
+
+		/// <summary>
+		/// Posts the form data that body builds to Server + path; a failure is reported in the
+		/// outcome, never thrown.
+		/// </summary>
+		private CommServiceResult post(string serviceName, string path, Func<string> body)
+		{
 			CommServiceResult outcome = new CommServiceResult(serviceName);
 			try
 			{
 				using(var httpClient = getMyHttpClient())
 				{
 					// Content
-					List<string> lines = new List<string>();
-					foreach(GoogleAnalyticsBase hit in hits)
-					{
-						lines.Add(getPayload(hit));
-					}
-					StringContent content = new StringContent(string.Join("\n", lines), Encoding.UTF8, MediaTypeForm);
+					StringContent content = new StringContent(body(), Encoding.UTF8, MediaTypeForm);
 					// Post
-					Task<HttpResponseMessage> t1 = httpClient.PostAsync(Server + BATCH, content);
+					Task<HttpResponseMessage> t1 = httpClient.PostAsync(Server + path, content);
 					doPost(t1, outcome);
 					traceOutcome(outcome);
 					return outcome;

@@ -98,28 +98,14 @@ namespace QuadaNor.ViewModel
         public IxranexUser User
         {
             get { return user; }
-            set
-            {
-                if (user != value)
-                {
-                    user = value;
-                    RaisePropertyChanged("User");
-                }
-            }
+            set { SetProperty(ref user, value); }
         }
 
         private IxranexGroup group;
         public IxranexGroup Group
         {
             get { return group; }
-            set
-            {
-                if (group != value)
-                {
-                    group = value;
-                    RaisePropertyChanged("Group");
-                }
-            }
+            set { SetProperty(ref group, value); }
         }
 
         #endregion
@@ -223,14 +209,7 @@ namespace QuadaNor.ViewModel
         public IxranexClip SelectedClip
         {
             get { return selectedClip; }
-            set
-            {
-                if (selectedClip != value)
-                {
-                    selectedClip = value;
-                    RaisePropertyChanged("SelectedClip");
-                }
-            }
+            set { SetProperty(ref selectedClip, value); }
         }
 
         private bool roomChanging = false;
@@ -320,14 +299,7 @@ namespace QuadaNor.ViewModel
         public bool IsNetworkAvailable
         {
             get { return isNetworkAvailable; }
-            set
-            {
-                if (isNetworkAvailable != value)
-                {
-                    isNetworkAvailable = value;
-                    RaisePropertyChanged("IsNetworkAvailable");
-                }
-            }
+            set { SetProperty(ref isNetworkAvailable, value); }
         }
 
         // Set once the background checks run; they run until the program ends.
