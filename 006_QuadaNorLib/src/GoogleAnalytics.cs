@@ -688,6 +688,8 @@ namespace QuadaNorLib
 			// created afterwards.
 			dispatcherTimer = new System.Windows.Threading.DispatcherTimer(TimeSpan.FromSeconds(GoogleAnalyticsWindow.WorkingInterval), DispatcherPriority.Normal, this.dispatcherTimerHandler, this.Dispatcher);
 			dispatcherTimer.Start();
+			// Every window reports to the default tracker, which the application sets up at start.
+			Tracker = GoogleAnalyticsTracker.getDefaultTracker();
 			this.SizeChanged += GoogleAnalyticsWindow_SizeChanged;
 			this.Loaded += GoogleAnalyticsWindow_Loaded;
 		}
