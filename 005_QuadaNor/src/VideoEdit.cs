@@ -1279,7 +1279,7 @@ namespace QuadaNor
             }
             if (this.NeedResize)
             {
-                sb.AppendLine($"-resize {width} {height}");
+                sb.AppendLine($"-resize {ResizeW} {ResizeH}");
             }
             TimeSpan startPos = StartPos;
             foreach (VideoMarking marking in ListVideoMarking)

@@ -355,6 +355,7 @@ using QuadaNor.Properties;
             Settings.Default.SettingVideo2DiskFolder = txtScreenRecord.Text;
             Settings.Default.SettingVideoStore = txtVideoRecord.Text;
             Settings.Default.SettingVideoTemp = txtVideoTemp.Text;
+            Settings.Default.SettingImportTemp = txtImportTemp.Text;
 
             // Settings are saved before the trace level is applied, so a change of level happens
             // after the new settings are on disk.

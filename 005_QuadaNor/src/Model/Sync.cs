@@ -31,6 +31,6 @@ namespace QuadaNor.Model
         UpdatedInBoth,        
         DeletedInServer,
         DeletedInLocal,
-        CreatedAndDeletedInLocal,
+        CreatedAndDeletedInLocal = CreatedInLocal,
     }
 }

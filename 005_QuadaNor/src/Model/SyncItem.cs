@@ -11,7 +11,7 @@ namespace QuadaNor.Model
     /// </summary>
     public class SyncItem : ObservableObject
     {
-        SyncStatus status;
+        SyncStatus status = SyncStatus.Ready;
         string message;
 
         public SyncItem(SyncItem parent, SyncOpType opType, object model, object newModel = null, bool isCover = false)

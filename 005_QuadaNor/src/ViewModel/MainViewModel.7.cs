@@ -472,8 +472,7 @@ namespace QuadaNor.ViewModel {
           }
         } else if (manSyncItem.ItemType == SyncItemType.Clipboard) {
           foreach (SyncItem clipSyncItem in manSyncItem.Children) {
-            // This takes the clipboard's own SyncModel, not the child's model.
-            IxranexClip syncClip = manSyncItem.SyncModel as IxranexClip;
+            IxranexClip syncClip = clipSyncItem.SyncModel as IxranexClip;
             if (clipSyncItem.OpType == SyncOpType.DeletedInLocal && clipSyncItem.Status != SyncStatus.Success) {
               ClipDeleted.Add(syncClip);
             }
