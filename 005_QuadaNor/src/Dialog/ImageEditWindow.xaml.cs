@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
@@ -970,8 +971,29 @@ namespace QuadaNor.Dialog
 
         private void RadioButton_Checked(object sender, RoutedEventArgs e)
         {
-            // Choosing a drawing tool leaves the hand tool.
+            // Choosing a tool leaves the hand tool. The buttons call this on Click, not Checked:
+            // the canvas goes back to Pointer after each shape, so picking the checked tool again
+            // must arm it again.
             chkHand.IsChecked = false;
+            myCanvas.Tool = (ToolType)((RadioButton)sender).Tag;
+        }
+
+        private void ShadeTool_Click(object sender, RoutedEventArgs e)
+        {
+            // ShadePanel arms the mosaic tool once; after each mosaic it is picked here again.
+            myShadeCanvas.Tool = (ToolType)((RadioButton)sender).Tag;
+        }
+
+        private void sldSize_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+        {
+            // The slider is bound to the canvas's default size for new marks, and a selected mark
+            // takes the size too.
+            EditCanvas c = (sender == sldShadeSize) ? myShadeCanvas : myCanvas;
+            IMyShape shape = c.SelectedElement as IMyShape;
+            if (shape != null)
+            {
+                shape.MySize = (int)e.NewValue;
+            }
         }
 
         private void CloseButton_Click(object sender, RoutedEventArgs e)
@@ -2412,6 +2434,11 @@ namespace QuadaNor.Dialog
             {
                 chkAttr.IsChecked = true;
             }
+            // A selected text mark gets the input box, whose Text is bound to the mark's Text. The
+            // data context is set first, so the box holds the words when it is shown.
+            MyTextPath myText = myCanvas.SelectedElement as MyTextPath;
+            textInputPalette.DataContext = myText;
+            textInputPalette.Visibility = (myText != null) ? Visibility.Visible : Visibility.Hidden;
         }
 
         Point startPoint;
@@ -2467,6 +2494,24 @@ namespace QuadaNor.Dialog
         {
             (sender as FrameworkElement).ReleaseMouseCapture();
             isDown = false;
+        }
+    }
+
+    /// <summary>
+    /// Turns a zoom slider's value z into the scale z/10 of its canvas's ScaleTransform.
+    /// </summary>
+    public class ZoomScaleConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType,
+            object parameter, System.Globalization.CultureInfo culture)
+        {
+            return (double)value / 10.0;
+        }
+
+        public object ConvertBack(object value, Type targetType,
+            object parameter, System.Globalization.CultureInfo culture)
+        {
+            throw new Exception("The method or operation is not implemented.");
         }
     }
 }

@@ -2283,4 +2283,32 @@ namespace QuadaNor.Dialog
             }
         }
     }
+
+    /// <summary>
+    /// Shows a marking's Duration as whole seconds, the items of MarkingLenList, and turns a chosen
+    /// length back into the Duration, which ComboBox_SelectionChanged then applies. A cleared
+    /// selection leaves the Duration as it is.
+    /// </summary>
+    public class MarkingLenConverter : System.Windows.Data.IValueConverter
+    {
+        public object Convert(object value, Type targetType,
+            object parameter, System.Globalization.CultureInfo culture)
+        {
+            if (value is TimeSpan)
+            {
+                return (int)((TimeSpan)value).TotalSeconds;
+            }
+            return null;
+        }
+
+        public object ConvertBack(object value, Type targetType,
+            object parameter, System.Globalization.CultureInfo culture)
+        {
+            if (value is int)
+            {
+                return TimeSpan.FromSeconds((int)value);
+            }
+            return System.Windows.Data.Binding.DoNothing;
+        }
+    }
 }
