@@ -80,7 +80,8 @@ namespace QuadaNor.Dialog
         }
 
         /// <summary>
-        /// Unlike edit and save, item and its content are used without a null check.
+        /// Unlike edit and save, item and its content are used without a null check. A confirmed
+        /// delete removes the row.
         /// </summary>
         private void delete(ListBoxItem item)
         {
@@ -88,7 +89,10 @@ namespace QuadaNor.Dialog
             // The first format argument names the link kind and the second is the link's title.
             string message = string.Format(Resources.ConfirmMessage, (linkType == LinkType.Manual) ? Resources.LinkEditManualLink : Resources.LinkEditUrlLink, ixranexLink.Title);
             ConfirmDialog dialog = new ConfirmDialog(linkDialog, message);
-            dialog.ShowDialog();
+            if (dialog.ShowDialog() == true)
+            {
+                Links.Remove(ixranexLink);
+            }
         }
 
         /// <summary>
@@ -164,7 +168,7 @@ namespace QuadaNor.Dialog
 
         /// <summary>
         /// Builds the edit list from copies of the given links, so edits do not touch _links until
-        /// the caller reads model.Links.
+        /// OK hands them back into it.
         /// </summary>
         public LinkDialog(Window _owner, LinkType _linkType, LinkCollection _links)
         {
@@ -262,11 +266,36 @@ namespace QuadaNor.Dialog
         }
 
         /// <summary>
-        /// OK and Cancel both just close; neither sets DialogResult.
+        /// OK hands the edited links back into the given collection: the links of this dialog's kind
+        /// are replaced by the saved rows (the blank row, Id 0, is left out), those of the other kind
+        /// stay. OK and Cancel both close without setting DialogResult.
         /// </summary>
         private void OK_Click(object sender, RoutedEventArgs e)
         {
+            if (links != null)
+            {
+                for (int i = links.Count - 1; i >= 0; i--)
+                {
+                    if (isOfKind(links[i]))
+                        links.RemoveAt(i);
+                }
+                foreach (IxranexLink ixranexLink in model.Links)
+                {
+                    if (ixranexLink.Id != 0 && isOfKind(ixranexLink))
+                        links.Add(ixranexLink);
+                }
+            }
             Close();
+        }
+
+        /// <summary>
+        /// The same test the constructor picks the links to edit by.
+        /// </summary>
+        private bool isOfKind(IxranexLink ixranexLink)
+        {
+            if (linkType == LinkType.Manual)
+                return ixranexLink.Target_id.HasValue;
+            return ixranexLink.Target_id == null && !string.IsNullOrEmpty(ixranexLink.Url);
         }
 
         private void Cancel_Click(object sender, RoutedEventArgs e)

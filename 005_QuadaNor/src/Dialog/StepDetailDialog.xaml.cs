@@ -1682,8 +1682,15 @@ namespace QuadaNor.Dialog
         private void BtnUrlLink_Click(object sender, RoutedEventArgs e)
         {
             // The dialog's result is not read, so any change reaches the step only through the
-            // Links object passed in.
+            // Links object passed in. The working copy is given a collection of its own (the step
+            // may have none, and the copy shares the step's), so the edits reach the step only
+            // when OK_Click copies Links back.
             var s = DataContextStep as IxranexStep;
+            var links = new LinkCollection();
+            if (s.Links != null)
+                foreach (var link in s.Links)
+                    links.Add(link);
+            s.Links = links;
 
             var ld = new LinkDialog(this, LinkType.Url, s.Links);
             ld.ShowDialog();
@@ -1714,7 +1721,13 @@ namespace QuadaNor.Dialog
 
         private void BtnManualLink_Click(object sender, RoutedEventArgs e)
         {
+            // As for the URL links.
             var s = DataContextStep as IxranexStep;
+            var links = new LinkCollection();
+            if (s.Links != null)
+                foreach (var link in s.Links)
+                    links.Add(link);
+            s.Links = links;
 
             var ld = new LinkDialog(this, LinkType.Manual, s.Links);
             ld.ShowDialog();

@@ -496,7 +496,7 @@ namespace QuadaNor.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Supported files|*.bmp;*.jpg;*.jpeg;*.png;*.avi;*.m4v;*.mp4;*.mov;*.qt;*.doc;*.docx;*.ppt;*.pptx;*.pdf|Images|*.bmp;*.jpg;*.jpeg;*.png|Videos|*.avi;*.m4v;*.mp4;*.mov;*.qt|Word, PowerPoint and PDF files|*.doc;*.docx;*.ppt;*.pptx;*.pdf.
+        ///   Looks up a localized string similar to Supported files|*.bmp;*.jpg;*.jpeg;*.png;*.avi;*.m4v;*.mp4;*.mov;*.qt;*.mp3;*.wav;*.doc;*.docx;*.ppt;*.pptx;*.pdf|Images|*.bmp;*.jpg;*.jpeg;*.png|Videos|*.avi;*.m4v;*.mp4;*.mov;*.qt|Audio files|*.mp3;*.wav|Word, PowerPoint and PDF files|*.doc;*.docx;*.ppt;*.pptx;*.pdf.
         /// </summary>
         internal static string FileSelectionFilter {
             get {
@@ -514,7 +514,7 @@ namespace QuadaNor.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Images and videos|*.bmp;*.jpg;*.jpeg;*.png;*.avi;*.m4v;*.mp4;*.mov;*.qt|Images|*.bmp;*.jpg;*.jpeg;*.png|Videos|*.avi;*.m4v;*.mp4;*.mov;*.qt.
+        ///   Looks up a localized string similar to Images, videos and audio files|*.bmp;*.jpg;*.jpeg;*.png;*.avi;*.m4v;*.mp4;*.mov;*.qt;*.mp3;*.wav|Images|*.bmp;*.jpg;*.jpeg;*.png|Videos|*.avi;*.m4v;*.mp4;*.mov;*.qt|Audio files|*.mp3;*.wav.
         /// </summary>
         internal static string FileSelectionFilterV2 {
             get {

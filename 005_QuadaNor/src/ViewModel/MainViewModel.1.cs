@@ -32,6 +32,8 @@ namespace QuadaNor.ViewModel
             StepDeleted = new StepCollection();
             ClipDeleted = new ClipCollection();
             aManual = new aNewManual();
+            // The entry has no manual's title; the list shows it by the title of the dialog it opens.
+            aManual.Title = Properties.Resources.StepDetailTitleManualCreate;
 
             // The sync worker adds and removes manuals and clips, and replaces the open manual's
             // steps, on its own thread. WPF takes such changes over to the window's thread only for
@@ -264,18 +266,44 @@ namespace QuadaNor.ViewModel
         /// <summary>
         /// Opens the manual: its local steps are shown at once, then those read from the server
         /// (getStepsWithDialog). No selection and the "create a new manual" entry show no steps,
-        /// and neither does a manual that could not be loaded.
+        /// and neither does a manual that could not be loaded. Choosing the entry creates a manual
+        /// (createManual).
         /// </summary>
         internal void ManualChanged(IxranexManual manual)
         {
             if (manual == null || manual is aNewManual)
             {
                 Steps = null;
+                if (manual != null)
+                {
+                    createManual();
+                }
                 return;
             }
 
             bool err;
             Steps = getStepsWithDialog(manual, out err, true);
+        }
+
+        /// <summary>
+        /// A new blank manual of the selected room, made in StepDetailDialog's create mode. On
+        /// Create it joins the lists as an imported one does and is created on the server
+        /// (uploadManual2); a placeholder room (Id 0) has no room to create it in.
+        /// </summary>
+        private void createManual()
+        {
+            if (SelectedRoom == null || SelectedRoom.Id <= 0)
+            {
+                return;
+            }
+            IxranexManual manual = newManual();
+            StepDetailDialog sdialog = new StepDetailDialog(View, manual, StepDetailDialog.DetailType.Create);
+            if (sdialog.ShowDialog() == true)
+            {
+                addNewManual(manual);
+                uploadManual2(manual, true);
+            }
+            View.GaSendScreenName();
         }
 
         /// <summary>

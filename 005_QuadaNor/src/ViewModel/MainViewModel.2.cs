@@ -880,13 +880,7 @@ namespace QuadaNor.ViewModel
                 if (manual is aNewManual)
                 {
                     // 新規
-                    manual = new IxranexManual();
-                    manual.RoomId = SelectedRoom.Id;
-                    if (CultureInfo.CurrentUICulture.Name.StartsWith("ja"))
-                        manual.Language = "ja";
-                    else
-                        manual.Language = "en";
-                    manual.Steps = new StepCollection();
+                    manual = newManual();
                     bool first = true;
                     foreach (var image in ixranexImages)
                     {
@@ -905,14 +899,7 @@ namespace QuadaNor.ViewModel
                             manual.Steps.Add(step);
                         }
                     }
-                    manual.Content_lastedit = manual.Org_content_lastedit = DateTime.UtcNow;
-                    manual.Owner_id = User.Id;
-                    manual.Editors_size = 1;
-                    // The new manual goes at index 1 of Manuals, after the entry at 0, but at
-                    // index 0 of _manuals. The two lists are offset by one.
-                    Manuals.Insert(1, manual);
-                    _manuals.Insert(0, manual);
-                    setRoomCount(manual, 1);
+                    addNewManual(manual);
                 }
                 else if (manual.Steps != null)
                 {
@@ -929,6 +916,34 @@ namespace QuadaNor.ViewModel
             // The temp folder is cleared on every path, including failures, so page images don't
             // carry over into the next import.
             ImportDialog.deleteFiles(Properties.Settings.Default.SettingImportTemp);
+        }
+
+        /// <summary>
+        /// A new manual of the selected room, with no steps yet and in none of the lists
+        /// (importOffice and createManual).
+        /// </summary>
+        private IxranexManual newManual()
+        {
+            var manual = new IxranexManual();
+            manual.RoomId = SelectedRoom.Id;
+            if (CultureInfo.CurrentUICulture.Name.StartsWith("ja"))
+                manual.Language = "ja";
+            else
+                manual.Language = "en";
+            manual.Steps = new StepCollection();
+            manual.Content_lastedit = manual.Org_content_lastedit = DateTime.UtcNow;
+            manual.Owner_id = User.Id;
+            manual.Editors_size = 1;
+            return manual;
+        }
+
+        private void addNewManual(IxranexManual manual)
+        {
+            // The new manual goes at index 1 of Manuals, after the entry at 0, but at
+            // index 0 of _manuals. The two lists are offset by one.
+            Manuals.Insert(1, manual);
+            _manuals.Insert(0, manual);
+            setRoomCount(manual, 1);
         }
 
         private void selectPictureAndVideo(string[] fileNames)
