@@ -1682,15 +1682,9 @@ namespace QuadaNor.Dialog
         private void BtnUrlLink_Click(object sender, RoutedEventArgs e)
         {
             // The dialog's result is not read, so any change reaches the step only through the
-            // Links object passed in. The working copy is given a collection of its own (the step
-            // may have none, and the copy shares the step's), so the edits reach the step only
-            // when OK_Click copies Links back.
+            // Links object passed in.
             var s = DataContextStep as IxranexStep;
-            var links = new LinkCollection();
-            if (s.Links != null)
-                foreach (var link in s.Links)
-                    links.Add(link);
-            s.Links = links;
+            s.Links = copyLinks(s.Links);
 
             var ld = new LinkDialog(this, LinkType.Url, s.Links);
             ld.ShowDialog();
@@ -1721,16 +1715,25 @@ namespace QuadaNor.Dialog
 
         private void BtnManualLink_Click(object sender, RoutedEventArgs e)
         {
-            // As for the URL links.
             var s = DataContextStep as IxranexStep;
-            var links = new LinkCollection();
-            if (s.Links != null)
-                foreach (var link in s.Links)
-                    links.Add(link);
-            s.Links = links;
+            s.Links = copyLinks(s.Links);
 
             var ld = new LinkDialog(this, LinkType.Manual, s.Links);
             ld.ShowDialog();
+        }
+
+        /// <summary>
+        /// A collection of the working copy's own for LinkDialog to fill: the copy shares the
+        /// step's links or has none, and the edits reach the step only when OK_Click copies Links
+        /// back.
+        /// </summary>
+        private static LinkCollection copyLinks(LinkCollection links)
+        {
+            var copy = new LinkCollection();
+            if (links != null)
+                foreach (var link in links)
+                    copy.Add(link);
+            return copy;
         }
 
         private void BtnTag_Click(object sender, RoutedEventArgs e)

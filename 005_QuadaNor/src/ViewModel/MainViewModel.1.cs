@@ -304,6 +304,8 @@ namespace QuadaNor.ViewModel
                 uploadManual2(manual, true);
             }
             View.GaSendScreenName();
+            // Off the entry, so it can be chosen again and no reselection reopens the dialog.
+            SelectedManual = null;
         }
 
         /// <summary>
