@@ -1684,6 +1684,7 @@ namespace QuadaNor.Dialog
             // The dialog's result is not read, so any change reaches the step only through the
             // Links object passed in.
             var s = DataContextStep as IxranexStep;
+            s.Links = copyLinks(s.Links);
 
             var ld = new LinkDialog(this, LinkType.Url, s.Links);
             ld.ShowDialog();
@@ -1715,9 +1716,24 @@ namespace QuadaNor.Dialog
         private void BtnManualLink_Click(object sender, RoutedEventArgs e)
         {
             var s = DataContextStep as IxranexStep;
+            s.Links = copyLinks(s.Links);
 
             var ld = new LinkDialog(this, LinkType.Manual, s.Links);
             ld.ShowDialog();
+        }
+
+        /// <summary>
+        /// A collection of the working copy's own for LinkDialog to fill: the copy shares the
+        /// step's links or has none, and the edits reach the step only when OK_Click copies Links
+        /// back.
+        /// </summary>
+        private static LinkCollection copyLinks(LinkCollection links)
+        {
+            var copy = new LinkCollection();
+            if (links != null)
+                foreach (var link in links)
+                    copy.Add(link);
+            return copy;
         }
 
         private void BtnTag_Click(object sender, RoutedEventArgs e)
