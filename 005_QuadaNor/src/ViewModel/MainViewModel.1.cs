@@ -276,7 +276,8 @@ namespace QuadaNor.ViewModel
                 Steps = null;
                 if (manual != null)
                 {
-                    createManual();
+                    // After the ListBox's selection change ends, so the reset in createManual takes.
+                    View.Dispatcher.BeginInvoke(new Action(createManual));
                 }
                 return;
             }
