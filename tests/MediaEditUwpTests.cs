@@ -76,6 +76,18 @@ namespace QuadaNor.Tests
         }
 
         [Fact]
+        public void MuteAloneKeepsTheWholeVideoWithoutSound()
+        {
+            string output = Output("muted.mp4");
+            int rc = new MyMediaEdit(new[] { media.Video, output, "-mute" }).process();
+
+            Assert.Equal(0, rc);
+            double seconds = double.Parse(MediaEditUwpFixture.Probe(output, "format=duration"), CultureInfo.InvariantCulture);
+            Assert.InRange(seconds, 2.8, 3.2);
+            Assert.Equal("", MediaEditUwpFixture.Probe(output, "stream=codec_type", "a"));
+        }
+
+        [Fact]
         public void BadClipTimeExits3()
         {
             string output = Output("badtime.mp4");

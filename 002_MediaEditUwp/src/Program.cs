@@ -429,6 +429,11 @@ namespace MediaEditUwp
                 {
                     MediaClip masterClip = await MediaClip.CreateFromFileAsync(inputVideo);
 
+                    if (myClipList.Count == 0)
+                    {
+                        composition.Clips.Add(masterClip);
+                    }
+
                     foreach (MyMediaClip clip in myClipList)
                     {
                         if (clip is MyMediaClipVideo)
@@ -555,6 +560,7 @@ namespace MediaEditUwp
                         else
                         {
                             Console.WriteLine("Transcode Failure.");
+                            rc = 109;
                         }
                         stream = null;
                     }
@@ -573,6 +579,7 @@ namespace MediaEditUwp
                         else
                         {
                             Console.WriteLine("Transcode Failure.");
+                            rc = 109;
                         }
                     }
                 }
