@@ -26,7 +26,7 @@ namespace QuadaNor.Tests
         public void WritesOneImagePerPageFittedToMaxSize()
         {
             // 720x1440 points are 960x1920 pixels at 96 dpi, halved and encoded as JPEG; 300x150 points
-            // (400x200 pixels) fit, so the rendered image is copied as it is.
+            // (400x200 pixels) fit, so the page is rendered as JPEG and copied as it is.
             string pdf = TestPdf.Write(dir, new[] { "0 0 720 1440", "0 0 300 150" }, null);
             string output = Path.Combine(dir, "out");
 
@@ -39,6 +39,7 @@ namespace QuadaNor.Tests
                 Assert.Equal(new Size(480, 960), page1.Size);
                 Assert.Equal(ImageFormat.Jpeg, page1.RawFormat);
                 Assert.Equal(new Size(400, 200), page2.Size);
+                Assert.Equal(ImageFormat.Jpeg, page2.RawFormat);
             }
         }
 

@@ -295,11 +295,13 @@ namespace Pdf2ImgUwp
                         uint rw;
                         uint rh;
 
-                        // A page that needs no scaling and is already at 96 DPI is copied byte for
-                        // byte from the rendered stream, skipping the decode and re-encode; any
+                        // A page that needs no scaling and is already at 96 DPI is rendered again as
+                        // JPEG and copied byte for byte, skipping the decode and re-encode; any
                         // other page goes through the transform and encoder below.
                         if (!setSize(decoder, max_width, max_height, out rw, out rh) && decoder.DpiX == 96 && decoder.DpiY == 96)
                         {
+                            stream = new InMemoryRandomAccessStream();
+                            await page.RenderToStreamAsync(stream, new PdfPageRenderOptions { BitmapEncoderId = BitmapEncoder.JpegEncoderId });
                             var s2 = await file.OpenAsync(FileAccessMode.ReadWrite);
                             using (var x2 = s2)
                             {

@@ -1,10 +1,12 @@
 // Stand-in for Windows.Data.Pdf (Windows Runtime, Windows only): PDF documents opened and pages rendered by
 // PDFium through the PdfiumViewer stand-in; a page is rendered as PNG at 96 DPI (sizes in device-independent
-// pixels, 1/96 inch), as on Windows. Also Windows.Foundation.Size, which PdfPage.Size returns.
+// pixels, 1/96 inch), as on Windows, or as JPEG when the render options ask for it. Also Windows.Foundation.Size,
+// which PdfPage.Size returns.
 using System;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 using Windows.Foundation;
+using Windows.Graphics.Imaging;
 using Windows.Storage;
 using Windows.Storage.Streams;
 
@@ -66,6 +68,12 @@ namespace Windows.Data.Pdf
         }
     }
 
+    /// <summary>How a page is rendered; only the encoder is taken.</summary>
+    public sealed class PdfPageRenderOptions
+    {
+        public Guid BitmapEncoderId { get; set; }
+    }
+
     public sealed class PdfPage : IDisposable
     {
         readonly PdfiumViewer.PdfDocument document;
@@ -91,12 +99,19 @@ namespace Windows.Data.Pdf
         /// <summary>Writes the page, on white at 96 DPI, as a PNG image at the stream's current position.</summary>
         public IAsyncAction RenderToStreamAsync(IRandomAccessStream outputStream)
         {
+            return RenderToStreamAsync(outputStream, new PdfPageRenderOptions());
+        }
+
+        /// <summary>Renders as JPEG when the options name the JPEG encoder, and as PNG otherwise.</summary>
+        public IAsyncAction RenderToStreamAsync(IRandomAccessStream outputStream, PdfPageRenderOptions options)
+        {
             var target = ((RandomAccessStreamOverStream)outputStream).Stream;
+            var format = options.BitmapEncoderId == BitmapEncoder.JpegEncoderId ? ImageFormat.Jpeg : ImageFormat.Png;
             return AsyncInfo.Run(() =>
             {
                 using (var image = document.Render((int)Index, 96F, 96F, false))
                 {
-                    image.Save(target, ImageFormat.Png);
+                    image.Save(target, format);
                 }
             });
         }
