@@ -194,10 +194,17 @@ namespace QuadaNor {
                 IxranexImage.workingDir = Ixranex_Settings.Default.MyDocumentTemp;
             } else {
                 // The temp folder is emptied at every start by deleting and recreating it, so
-                // nothing in it survives a restart.
+                // nothing in it survives a restart; it is kept while another copy is running.
                 bool removeOld = false;
+                Mutex runningCopy;
+                bool otherCopy = Mutex.TryOpenExisting("Ixranex", out runningCopy);
+                if (otherCopy) {
+                    runningCopy.Dispose();
+                }
                 try {
-                    Directory.Delete(Ixranex_Settings.Default.MyDocumentTemp, true);
+                    if (!otherCopy) {
+                        Directory.Delete(Ixranex_Settings.Default.MyDocumentTemp, true);
+                    }
                     Directory.CreateDirectory(Ixranex_Settings.Default.MyDocumentTemp);
                     Directory.CreateDirectory(Ixranex_Settings.Default.MyDocumentTemp + "\\Images");
                     IxranexImage.workingDir = Ixranex_Settings.Default.MyDocumentTemp;
