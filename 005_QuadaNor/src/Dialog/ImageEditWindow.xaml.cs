@@ -90,7 +90,7 @@ namespace QuadaNor.Dialog
                 double dpi = 96.0;
                 int stride = width * 4;
                 byte[] pixels = new byte[stride * height];
-                step.Image.OriginImage.CopyPixels(pixels, stride, 0);
+                new FormatConvertedBitmap(step.Image.OriginImage, PixelFormats.Bgra32, null, 0).CopyPixels(pixels, stride, 0);
                 bmpOrigin0 = bmpOrigin = BitmapSource.Create(width, height, dpi, dpi, PixelFormats.Bgra32, null, pixels, stride);
             }
             else
@@ -261,7 +261,7 @@ namespace QuadaNor.Dialog
                 double dpi = 96.0;
                 int stride = width * 4;
                 byte[] pixels = new byte[stride * height];
-                m.OriginalImageSource.CopyPixels(pixels, stride, 0);
+                new FormatConvertedBitmap(m.OriginalImageSource, PixelFormats.Bgra32, null, 0).CopyPixels(pixels, stride, 0);
                 bmpOrigin0 = bmpOrigin = BitmapSource.Create(width, height, dpi, dpi, PixelFormats.Bgra32, null, pixels, stride);
             }
             else
@@ -1063,12 +1063,12 @@ namespace QuadaNor.Dialog
             // by the overshoot before the right and bottom edges are clamped below.
             if (x < 0)
             {
-                w -= x;
+                w += x;
                 x = 0;
             }
             if (y < 0)
             {
-                h -= y;
+                h += y;
                 y = 0;
             }
             // Marks are stored relative to the trim origin, so moving the origin means shifting
