@@ -129,6 +129,13 @@ namespace QuadaNor.Dialog
             try{ System.Diagnostics.Trace.TraceInformation(message); }
             catch {}
 
+            // A handler failure is written to the trace as an error.
+            if (e.Error != null)
+            {
+                try{ System.Diagnostics.Trace.TraceError(e.Error.ToString()); }
+                catch {}
+            }
+
             base.Close();
          }
 
