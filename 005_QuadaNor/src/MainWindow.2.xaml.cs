@@ -2631,7 +2631,7 @@ namespace QuadaNor {
                 column0.Tag = column0.ActualWidth;
                 column0.Width = new GridLength(column0.MinWidth);
             }
-            else if (this.expRoom.IsChecked == false) {
+            else if (this.expRoom.IsChecked == false && column0.Tag != null) {
                 column0.Width = new GridLength((double)column0.Tag);
             }
         }
@@ -2650,7 +2650,7 @@ namespace QuadaNor {
                 column1.Tag = column1.ActualWidth;
                 column1.Width = new GridLength(column1.MinWidth);
             }
-            else if (this.expManual.IsChecked == false) {
+            else if (this.expManual.IsChecked == false && column1.Tag != null) {
                 column1.Width = new GridLength((double)column1.Tag);
             }
         }
