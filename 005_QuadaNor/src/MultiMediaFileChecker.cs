@@ -166,11 +166,13 @@ namespace QuadaNor
                 if (this.HasVideo)
                 {
                     mediaPlayer.Play();
-                    // Plays until the position passes one second or the media ends, so a clip
-                    // shorter than one second still yields a frame. The dispatcher is pumped so
-                    // Position and MediaEnded can advance.
+                    start = DateTime.Now;
+                    // Plays until the position passes one second, the media ends or fails, or the
+                    // same 5 second limit passes, so a clip shorter than one second still yields
+                    // a frame. The dispatcher is pumped so Position and MediaEnded can advance.
                     while (mediaPlayer.Position.TotalSeconds < 1.0 &&
-                           !ended)
+                           !ended && !this.failed &&
+                           (DateTime.Now - start) <= len)
                     {
                         Application.Current.Dispatcher.Invoke(new Action(() =>
                         {
@@ -336,8 +338,10 @@ namespace QuadaNor
                 if (this.HasVideo)
                 {
                     mediaPlayer.Play();
+                    start = DateTime.Now;
                     while (mediaPlayer.Position.TotalSeconds < 1.0 &&
-                           !this.ended)
+                           !this.ended && !this.failed &&
+                           (DateTime.Now - start) <= len)
                     {
                         Application.Current.Dispatcher.Invoke(new Action(() =>
                         {
