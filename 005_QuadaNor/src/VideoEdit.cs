@@ -600,8 +600,10 @@ namespace QuadaNor
                                     // as it is.
                                     if (r1 == false && p["side_data_list"] != null)
                                     {
-                                        var side = p["side_data_list"];
-                                        if (side["rotation"] != null)
+                                        var side = p["side_data_list"] is JArray
+                                            ? ((JArray)p["side_data_list"]).FirstOrDefault(s => s is JObject && s["rotation"] != null)
+                                            : p["side_data_list"];
+                                        if (side != null && side["rotation"] != null)
                                         {
                                             var rota = side["rotation"];
                                             if (rota.Type == JTokenType.String)
