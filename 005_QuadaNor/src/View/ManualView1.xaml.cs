@@ -52,6 +52,7 @@ namespace QuadaNor.View {
 					var child = System.Windows.Media.VisualTreeHelper.GetChild(o, i);
 					if (child.GetType() != childType) {
 						foundChild = FindChild(child, childType);
+						if (foundChild != null) break;
 					} else {
 						foundChild = child;
 						break;
@@ -258,6 +259,7 @@ namespace QuadaNor.View {
 					adorner._insertionCursor.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Top);
 					adorner._insertionCursor.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Left);
 					DragDropData._dragTargetAdorner = adorner;
+					lastItemNo = -1;
 					return;
 				}
 			}
