@@ -41,7 +41,7 @@ namespace QuadaNor.ViewModel
             foreach (string sw in webVers)
             {
                 int iTmp;
-                if (int.TryParse(sw, out iTmp))
+                if (j < webVer.Length && int.TryParse(sw, out iTmp))
                 {
                     webVer[j] = iTmp;
                 }
