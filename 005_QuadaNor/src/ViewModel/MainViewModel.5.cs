@@ -650,7 +650,7 @@ namespace QuadaNor.ViewModel
                 }
 
                 // (clipが全部成功、順番変更あり、クリップあり)
-                if (isClipOK && isNeedOrder && Clipboards.Count > 2)
+                if (isClipOK && isNeedOrder && Clipboards.Count > 1)
                 {
                     for (int i = 0; i < Clipboards.Count; i++)
                     {
