@@ -75,6 +75,7 @@ namespace QuadaNor.View
                     if (child.GetType() != childType)
                     {
                         result = FindChild(child, childType);
+                        if (result != null) break;
                     }
                     else
                     {
