@@ -184,7 +184,7 @@ namespace QuadaNor
             BitmapData data = bitmap.LockBits(rect, ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
             try
             {
-                BitmapSource source = BitmapSource.Create(bitmap.Width, bitmap.Height, 96.0, 96.0, PixelFormats.Bgra32, null, data.Scan0, data.Stride * bitmap.Height, data.Stride);
+                BitmapSource source = BitmapSource.Create(bitmap.Width, bitmap.Height, Const.DPI96, Const.DPI96, PixelFormats.Bgra32, null, data.Scan0, data.Stride * bitmap.Height, data.Stride);
                 source.Freeze();
                 return source;
             }

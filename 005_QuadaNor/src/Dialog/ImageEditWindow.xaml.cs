@@ -85,9 +85,9 @@ namespace QuadaNor.Dialog
             // Pixels are copied into a new 96 dpi Bgra32 bitmap. The stride assumes 4 bytes per
             // pixel, as that format uses, so the image measures the same in canvas units as in
             // pixels.
-            if (step.Image.OriginImage.DpiX != 96.0)
+            if (step.Image.OriginImage.DpiX != Const.DPI96)
             {
-                double dpi = 96.0;
+                double dpi = Const.DPI96;
                 int stride = width * 4;
                 byte[] pixels = new byte[stride * height];
                 new FormatConvertedBitmap(step.Image.OriginImage, PixelFormats.Bgra32, null, 0).CopyPixels(pixels, stride, 0);
@@ -256,9 +256,9 @@ namespace QuadaNor.Dialog
             MyTextPath.MyTextPathChanged += MyTextPath_MyTextPathChanged;
             width = m.OriginalImageSource.PixelWidth;
             height = m.OriginalImageSource.PixelHeight;
-            if (m.OriginalImageSource.DpiX != 96.0)
+            if (m.OriginalImageSource.DpiX != Const.DPI96)
             {
-                double dpi = 96.0;
+                double dpi = Const.DPI96;
                 int stride = width * 4;
                 byte[] pixels = new byte[stride * height];
                 new FormatConvertedBitmap(m.OriginalImageSource, PixelFormats.Bgra32, null, 0).CopyPixels(pixels, stride, 0);
@@ -905,8 +905,8 @@ namespace QuadaNor.Dialog
                     System.Windows.Point p = e.GetPosition(myCanvas);
                     // Converts the position to pixels of the background bitmap, using the bitmap's
                     // DPI against the 96-unit canvas.
-                    double dx = p.X / (96.0 / bmpSrc.DpiX);
-                    double dy = p.Y / (96.0 / bmpSrc.DpiY);
+                    double dx = p.X / (Const.DPI96 / bmpSrc.DpiX);
+                    double dy = p.Y / (Const.DPI96 / bmpSrc.DpiY);
                     string s = String.Format("Mouse: {0:d} - {1:d}", (int)dx, (int)dy);
                     txtMousePos.Text = s;
                 }

@@ -816,7 +816,7 @@ namespace QuadaNor.Dialog
                             // upright still's size. The rectangle drawn into it takes RenderSize
                             // from layout.
                             RenderTargetBitmap rtb = new RenderTargetBitmap(
-                                (int)resultEditCanvas.Width, (int)resultEditCanvas.Height, 96d, 96d, PixelFormats.Default);
+                                (int)resultEditCanvas.Width, (int)resultEditCanvas.Height, Const.DPI96, Const.DPI96, PixelFormats.Default);
                             VisualBrush sourceBrush = new VisualBrush(element);
 
                             drawingVisual = new DrawingVisual();
