@@ -445,7 +445,7 @@ namespace ImageEditLib{
 				double top=Canvas.GetTop(element);
 				Rect rect=new Rect(double.IsNaN(left) ? 0 : left,double.IsNaN(top) ? 0 : top,element.Width,element.Height);
 				MyRectangle rectangle=element as MyRectangle;
-				Geometry hole=rectangle!=null ? (Geometry)new RectangleGeometry(rect,rectangle.RadiusX,rectangle.RadiusY) : new EllipseGeometry(rect);
+				Geometry hole=rectangle!=null ? new RectangleGeometry(rect,rectangle.RadiusX,rectangle.RadiusY) : new EllipseGeometry(rect);
 				holes=holes==null ? hole : Geometry.Combine(holes,hole,GeometryCombineMode.Union,null);
 			}
 			if(holes==null){

@@ -1828,13 +1828,13 @@ namespace QuadaNor
                     // synchronous: ms is fully written before the next line reads it. An
                     // Application.Current of null throws here, and the exception lands in this
                     // method's catch.
-                    System.Windows.Application.Current.Dispatcher.Invoke((Action)(() =>
+                    System.Windows.Application.Current.Dispatcher.Invoke(() =>
                     {
                         JpegBitmapEncoder encoder = new JpegBitmapEncoder();
                         encoder.Frames.Add(BitmapFrame.Create(image.UrlImage));
                         encoder.Save(ms);
                         ms.Position = 0; // 先頭に移動しないと取得できないみたい
-                    }));
+                    });
                     // The file name only has to differ per upload. DateTime.ToBinary gives a long
                     // number, for example "IxranexImage5247813659812345678.jpg". Two calls in the
                     // same tick give the same name.
@@ -1854,13 +1854,13 @@ namespace QuadaNor
                         // This encodes on the dispatcher for the same reason as the first image.
                         // It writes into a new MemoryStream, so the first part keeps its own
                         // stream.
-                        System.Windows.Application.Current.Dispatcher.Invoke((Action)(() =>
+                        System.Windows.Application.Current.Dispatcher.Invoke(() =>
                         {
                             JpegBitmapEncoder encoder = new JpegBitmapEncoder();
                             encoder.Frames.Add(BitmapFrame.Create(image.OriginImage));
                             encoder.Save(ms);
                             ms.Position = 0; // 先頭に移動しないと取得できないみたい
-                        }));
+                        });
                         // A fresh timestamp is taken for the original's part name, so in most
                         // cases the two parts carry different file names.
                         filename0 = "IxranexImage" + DateTime.UtcNow.ToBinary().ToString() + ".jpg";

@@ -723,7 +723,7 @@ namespace QuadaNor {
                     }
                     if (manual.Steps != null) {
                         base.GaSendEvent("Drag&Drop", "DropClipToManualList");
-                        var step = new IxranexStep((IxranexStep)clip);
+                        var step = new IxranexStep(clip);
                         step.Id = 0;
                         step.setManual(manual);
                         if (step.Image.Id > 0) {
@@ -998,7 +998,7 @@ namespace QuadaNor {
             var manual = (IxranexManual)e.Data.GetData(typeof(IxranexManual));
             if (manual != null) {
                 base.GaSendEvent("Drag&Drop", "DropManualToClipboard");
-                var newClip = new IxranexClip((IxranexStep)manual);
+                var newClip = new IxranexClip(manual);
                 newClip.Tag = null;
                 newClip.Links = null;
                 newClip.OrgLinks = null;
@@ -1596,7 +1596,7 @@ namespace QuadaNor {
             return index;
         }
         private static FrameworkElement findImageTarget(DragEventArgs e) {
-            for (var fe = e.OriginalSource as FrameworkElement; fe != null && (object)fe != e.Source; fe = VisualTreeHelper.GetParent(fe) as FrameworkElement) {
+            for (var fe = e.OriginalSource as FrameworkElement; fe != null && fe != e.Source; fe = VisualTreeHelper.GetParent(fe) as FrameworkElement) {
                 if (fe.Tag is string && (string)fe.Tag == "imageTarget") {
                     return fe;
                 }
@@ -1604,7 +1604,7 @@ namespace QuadaNor {
             return null;
         }
         private static bool hitsSkipElement(object originalSource, object source, bool stopAtListBoxItem) {
-            for (var fe = originalSource as FrameworkElement; fe != null && (object)fe != source; fe = VisualTreeHelper.GetParent(fe) as FrameworkElement) {
+            for (var fe = originalSource as FrameworkElement; fe != null && fe != source; fe = VisualTreeHelper.GetParent(fe) as FrameworkElement) {
                 string typeName = fe.GetType().ToString();
                 if (stopAtListBoxItem && typeName == "System.Windows.Controls.ListBoxItem") {
                     break;
@@ -2371,21 +2371,21 @@ namespace QuadaNor {
                     image = ScreenCapturing.GetWindowCaptureAsBitmap((int)lastWhnd, isClientArea);
                 }
                 else {
-                    if (Win32.SetWindowPos((IntPtr)lastWhnd, (IntPtr)(-1), 0, 0, 0, 0, 7u) == 0) return;
+                    if (Win32.SetWindowPos(lastWhnd, (IntPtr)(-1), 0, 0, 0, 0, 7u) == 0) return;
                     if (isClientArea) {
                         Win32.Rect rectc = new Win32.Rect();
                         System.Drawing.Point pos = new System.Drawing.Point();
-                        if (!Win32.GetClientRect((IntPtr)lastWhnd, ref rectc)) return;
-                        if (!Win32.ClientToScreen((IntPtr)lastWhnd, ref pos)) return;
+                        if (!Win32.GetClientRect(lastWhnd, ref rectc)) return;
+                        if (!Win32.ClientToScreen(lastWhnd, ref pos)) return;
                         image = ScreenCapturing.GetScreenAreaAsBitmap(pos.X, pos.Y, rectc.Width, rectc.Height);
                     }
                     else {
                         Win32.Rect rect = new Win32.Rect();
                         bool result = false;
                         if(Win32.isDWMEnabled()) {
-                            result = Win32.GetExtendedFrameBounds((IntPtr)lastWhnd,out rect);
+                            result = Win32.GetExtendedFrameBounds(lastWhnd,out rect);
                         }
-                        if (!result && !Win32.GetWindowRect((IntPtr)lastWhnd, ref rect)) return;
+                        if (!result && !Win32.GetWindowRect(lastWhnd, ref rect)) return;
                         image = ScreenCapturing.GetScreenAreaAsBitmap(rect.left, rect.top, rect.Width, rect.Height);
                     }
                 }
@@ -2437,7 +2437,7 @@ namespace QuadaNor {
             if(lastCapture < CaptureType.Window && checkScreenChanged()) {
                 lastCapture = CaptureType.None;
             }
-            if (lastCapture == CaptureType.Window && !Win32.IsWindow((IntPtr)lastWhnd)) {
+            if (lastCapture == CaptureType.Window && !Win32.IsWindow(lastWhnd)) {
                 lastCapture = CaptureType.None;
             }
             if (lastCapture == CaptureType.None) {

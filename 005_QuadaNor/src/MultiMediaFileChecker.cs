@@ -203,8 +203,8 @@ namespace QuadaNor
                             if ((draw_width > Const.ImageFullSizeWidth) ||
                                 (draw_height > Const.ImageFullSizeHeight))
                             {
-                                var widthscale = (double)Const.ImageFullSizeWidth / (double)draw_width;
-                                var heightscale = (double)Const.ImageFullSizeHeight / (double)draw_height;
+                                var widthscale = Const.ImageFullSizeWidth / (double)draw_width;
+                                var heightscale = Const.ImageFullSizeHeight / (double)draw_height;
                                 var scale = (widthscale < heightscale) ? widthscale : heightscale;
                                 draw_width = (int)(draw_width * scale);
                                 draw_height = (int)(draw_height * scale);
@@ -363,8 +363,8 @@ namespace QuadaNor
                             if ((draw_width > Const.ImageFullSizeWidth) ||
                                 (draw_height > Const.ImageFullSizeHeight))
                             {
-                                var widthscale = (double)Const.ImageFullSizeWidth / (double)draw_width;
-                                var heightscale = (double)Const.ImageFullSizeHeight / (double)draw_height;
+                                var widthscale = Const.ImageFullSizeWidth / (double)draw_width;
+                                var heightscale = Const.ImageFullSizeHeight / (double)draw_height;
                                 var scale = (widthscale < heightscale) ? widthscale : heightscale;
                                 draw_width = (int)(draw_width * scale);
                                 draw_height = (int)(draw_height * scale);

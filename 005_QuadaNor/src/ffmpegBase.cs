@@ -209,7 +209,7 @@ namespace QuadaNor
             {
                 // The object casts force a reference comparison, so an overloaded == on
                 // ffmpeg_step is ignored and a distinct but equal step still notifies.
-                if((object)value != (object)currentStep)
+                if(value != currentStep)
                 {
                     currentStep = value;
                     NotifyPropertyChanged();

@@ -175,7 +175,7 @@ namespace ContentServer
         static int? ParseInt(string value)
         {
             int i;
-            return int.TryParse(value, out i) ? i : (int?)null;
+            return int.TryParse(value, out i) ? i : null;
         }
 
         Reply Handle(Request r)

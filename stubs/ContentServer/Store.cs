@@ -129,7 +129,7 @@ namespace ContentServer
 
         public static int? IdOf(JToken token)
         {
-            return token == null || token.Type == JTokenType.Null ? (int?)null : (int)token;
+            return token == null || token.Type == JTokenType.Null ? null : (int)token;
         }
 
         /// <summary>

@@ -118,7 +118,7 @@ namespace QuadaNor.Dialog
                     TransformedBitmap tfb = new TransformedBitmap();
                     tfb.BeginInit();
                     tfb.Source = bmpOrigin0;
-                    tfb.Transform = new RotateTransform((double)ixranexMarking.rotate);
+                    tfb.Transform = new RotateTransform(ixranexMarking.rotate);
                     tfb.EndInit();
                     bmpOrigin = tfb;
                     rotate = ixranexMarking.rotate;
@@ -276,7 +276,7 @@ namespace QuadaNor.Dialog
                 TransformedBitmap tfb = new TransformedBitmap();
                 tfb.BeginInit();
                 tfb.Source = bmpOrigin0;
-                tfb.Transform = new RotateTransform((double)m.Rotate);
+                tfb.Transform = new RotateTransform(m.Rotate);
                 tfb.EndInit();
                 bmpOrigin = tfb;
                 rotate = m.Rotate;
@@ -790,8 +790,8 @@ namespace QuadaNor.Dialog
                 throw new Exception();
             MyRectangle myRect = new MyRectangle();
             myRect.MyTool = ToolType.SPOTRECT;
-            myRect.RadiusX = (double)shape.size;
-            myRect.RadiusY = (double)shape.size;
+            myRect.RadiusX = shape.size;
+            myRect.RadiusY = shape.size;
             getXYWH(shape.coords, xywh);
             Canvas.SetLeft(myRect, xywh[0] - trim_x);
             Canvas.SetTop(myRect, xywh[1] - trim_y);
@@ -1277,7 +1277,7 @@ namespace QuadaNor.Dialog
                     TransformedBitmap tfb = new TransformedBitmap();
                     tfb.BeginInit();
                     tfb.Source = myCanvas.BackgroundSource;
-                    tfb.Transform = new RotateTransform((double)(-rotate));
+                    tfb.Transform = new RotateTransform(-rotate);
                     tfb.EndInit();
                     ixranexImage.OriginImage = tfb;
                     ixranexImage.Url_origin = null;
@@ -1349,7 +1349,7 @@ namespace QuadaNor.Dialog
                 TransformedBitmap tfb = new TransformedBitmap();
                 tfb.BeginInit();
                 tfb.Source = renderTarget;
-                tfb.Transform = new RotateTransform((double)(-videoMarking.Rotate));
+                tfb.Transform = new RotateTransform(-videoMarking.Rotate);
                 tfb.EndInit();
                 videoMarking.EdittedImageSource = tfb;
             }
@@ -1806,8 +1806,8 @@ namespace QuadaNor.Dialog
             IxranexShapeGroup shape = new IxranexShapeGroup();
             shape.type = "_group_";
             shape.coords = new List<double>(2);
-            shape.coords.Add((double)0);
-            shape.coords.Add((double)0);
+            shape.coords.Add(0);
+            shape.coords.Add(0);
             shape.members = new List<IxranexShape>();
             // Members are collected in canvas child order rather than group order, so pasted
             // copies keep their stacking.

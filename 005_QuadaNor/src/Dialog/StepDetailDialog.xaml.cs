@@ -1683,7 +1683,7 @@ namespace QuadaNor.Dialog
         {
             // The dialog's result is not read, so any change reaches the step only through the
             // Links object passed in.
-            var s = DataContextStep as IxranexStep;
+            var s = DataContextStep;
             s.Links = copyLinks(s.Links);
 
             var ld = new LinkDialog(this, LinkType.Url, s.Links);
@@ -1715,7 +1715,7 @@ namespace QuadaNor.Dialog
 
         private void BtnManualLink_Click(object sender, RoutedEventArgs e)
         {
-            var s = DataContextStep as IxranexStep;
+            var s = DataContextStep;
             s.Links = copyLinks(s.Links);
 
             var ld = new LinkDialog(this, LinkType.Manual, s.Links);
@@ -1738,7 +1738,7 @@ namespace QuadaNor.Dialog
 
         private void BtnTag_Click(object sender, RoutedEventArgs e)
         {
-            var s = DataContextStep as IxranexStep;
+            var s = DataContextStep;
 
             var std = new SearchTagDialog(this, s.Tag);
 

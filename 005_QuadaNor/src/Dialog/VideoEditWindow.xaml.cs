@@ -384,8 +384,8 @@ namespace QuadaNor.Dialog
                     // Both ratios are compared and the larger overshoot sets the scale, so both
                     // sides fit. Fitting 1920x1200 into 1280x720 gives rw 1.5 and rh 1.67, so the
                     // width becomes 1920 / 1.67 = 1152 and the height 720.
-                    double rw = (double)width / (double)(max_width);
-                    double rh = (double)height / (double)(max_height);
+                    double rw = width / (double)(max_width);
+                    double rh = height / (double)(max_height);
                     if (rw > rh)
                     {
                         height = (int)(height / rw);
@@ -1022,7 +1022,7 @@ namespace QuadaNor.Dialog
                         }
                         // Size is rounded to the nearest value and kept at least 1. Size 5 at
                         // ratio 0.5 gives 3, and size 1 at ratio 0.3 gives 1.
-                        int size = (int)((float)(vv.size) * videoEdit.ResizeRatio + 0.5);
+                        int size = (int)(vv.size * videoEdit.ResizeRatio + 0.5);
                         if (size == 0) size = 1;
                         vv.size = size;
                     }
@@ -1044,7 +1044,7 @@ namespace QuadaNor.Dialog
                                 vv.coords[i] *= videoEdit.ResizeRatio;
                             }
                         }
-                        int size = (int)((float)(vv.size) * videoEdit.ResizeRatio + 0.5);
+                        int size = (int)(vv.size * videoEdit.ResizeRatio + 0.5);
                         if (size == 0) size = 1;
                         vv.size = size;
                     }
@@ -1079,7 +1079,7 @@ namespace QuadaNor.Dialog
                                 vv.coords[i] *= videoEdit.ResizeRatio;
                             }
                         }
-                        int size = (int)((float)(vv.size) * videoEdit.ResizeRatio + 0.5);
+                        int size = (int)(vv.size * videoEdit.ResizeRatio + 0.5);
                         if (size == 0) size = 1;
                         vv.size = size;
                     }
@@ -1114,7 +1114,7 @@ namespace QuadaNor.Dialog
                                 vv.coords[i] *= videoEdit.ResizeRatio;
                             }
                         }
-                        int size = (int)((float)(vv.size) * videoEdit.ResizeRatio + 0.5);
+                        int size = (int)(vv.size * videoEdit.ResizeRatio + 0.5);
                         if (size == 0) size = 1;
                         vv.size = size;
                     }
@@ -1133,7 +1133,7 @@ namespace QuadaNor.Dialog
                                 vv.coords[i] *= videoEdit.ResizeRatio;
                             }
                         }
-                        int size = (int)((float)(vv.size) * videoEdit.ResizeRatio + 0.5);
+                        int size = (int)(vv.size * videoEdit.ResizeRatio + 0.5);
                         if (size == 0) size = 1;
                         vv.size = size;
                     }
@@ -1152,7 +1152,7 @@ namespace QuadaNor.Dialog
                                 (vv.coords[i]) *= videoEdit.ResizeRatio;
                             }
                         }
-                        int size = (int)((float)(vv.size) * videoEdit.ResizeRatio + 0.5);
+                        int size = (int)(vv.size * videoEdit.ResizeRatio + 0.5);
                         if (size == 0) size = 1;
                         vv.size = size;
                     }
@@ -1365,7 +1365,7 @@ namespace QuadaNor.Dialog
                 // Finished steps count as whole shares, and the running step adds its own percent
                 // divided by the step count. With 4 steps, 1 done and the current step at 50%,
                 // this gives 25 + 12.5 = 37.
-                rc = (int)((100.0 * ffmpeg.DoneOfSteps / ffmpeg.NumberOfSteps) + ((double)ffmpeg.Progress / (double)ffmpeg.NumberOfSteps));
+                rc = (int)((100.0 * ffmpeg.DoneOfSteps / ffmpeg.NumberOfSteps) + (ffmpeg.Progress / (double)ffmpeg.NumberOfSteps));
             }
             return rc;
         }

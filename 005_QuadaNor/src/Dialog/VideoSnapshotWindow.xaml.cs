@@ -848,7 +848,7 @@ namespace QuadaNor.Dialog
 
                 // ここから　　これがないと高解像度ディスプレイ表示に対応できない！
 
-                var p = PresentationSource.FromVisual((System.Windows.Media.Visual)Owner);
+                var p = PresentationSource.FromVisual(Owner);
 
                 Double dpiFactorX = 1.0;
                 Double dpiFactorY = 1.0;
@@ -1935,7 +1935,7 @@ namespace QuadaNor.Dialog
                 var fitItem = snapshotTupleList.FirstOrDefault(t => t.Item1 == pathTuple.Item1);
                 if (fitItem != null)
                 {
-                    var image = new QuadaNor.Model.IxranexImage((BitmapSource)fitItem.Item2.SnapshotImage);
+                    var image = new QuadaNor.Model.IxranexImage(fitItem.Item2.SnapshotImage);
 
                     var step = new QuadaNor.Model.IxranexStep(mainViewModel.SelectedManual);
                     step.Video = video;
@@ -1955,7 +1955,7 @@ namespace QuadaNor.Dialog
             var imageSnapshotTupleList = snapshotTupleList.Where(t => !t.Item2.IsVideo).ToList();
             foreach (var t in imageSnapshotTupleList)
             {
-                QuadaNor.Model.IxranexImage i = new QuadaNor.Model.IxranexImage((BitmapSource)t.Item2.SnapshotImage);
+                QuadaNor.Model.IxranexImage i = new QuadaNor.Model.IxranexImage(t.Item2.SnapshotImage);
 
                 QuadaNor.Model.IxranexStep s = new QuadaNor.Model.IxranexStep(mainViewModel.SelectedManual);
                 s.Image = i;

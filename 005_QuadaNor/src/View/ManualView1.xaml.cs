@@ -432,7 +432,7 @@ namespace QuadaNor.View {
 				if (clip != null) {
 					// クリップからのドロップ
 					vm.View.GaSendEvent("Drag&Drop", "DropClipToSteps");
-					IxranexStep step = new IxranexStep((IxranexStep)clip);
+					IxranexStep step = new IxranexStep(clip);
 					step.Tag = null;
 					step.Links = null;
 					step.OrgLinks = null;

@@ -249,7 +249,7 @@ namespace QuadaNor.View
 			}
 			videoPanel.Visibility = Visibility.Visible;
 			mediaElement.Visibility = Visibility.Visible;
-			meadiaElementRotate.Angle = (double)Video.Rotate;
+			meadiaElementRotate.Angle = Video.Rotate;
 			// Set before Play so the timer starts tracking this clip. Play() is required because
 			// LoadedBehavior is Manual.
 			isShowLocal = true;

@@ -325,7 +325,7 @@ namespace QuadaNor.ViewModel {
 		}
 		public void removeVideos(IxranexManual man) {
 			if (man != null) {
-				removeVideo((IxranexStep)man);
+				removeVideo(man);
 				if (man.Steps != null) {
 					foreach (IxranexStep step in man.Steps) {
 						removeVideo(step);

@@ -222,7 +222,7 @@ namespace QuadaNor.ViewModel {
         if (origStep.Manual.Id > 0) {
           syncItem.CommResult = CommService.getSvc().CreateStep(origStep, origStep.Manual.Id, skipNewMediaItem);
           if (isResultOK(syncItem.CommResult)) {
-            JObject response = (JObject)IxranexBaseModel.getJObject(syncItem.CommResult.response);
+            JObject response = IxranexBaseModel.getJObject(syncItem.CommResult.response);
             // This assumes a successful create response holds an integer "id"; the cast throws if
             // it is missing.
             origStep.Id = (int)response["id"];
@@ -317,7 +317,7 @@ namespace QuadaNor.ViewModel {
           syncItem.CommResult = CommService.getSvc().GetVideoCount();
           if (isResultOK(syncItem.CommResult)) {
             bool isAble2Upload = false;
-            JObject response = (JObject)IxranexBaseModel.getJObject(syncItem.CommResult.response);
+            JObject response = IxranexBaseModel.getJObject(syncItem.CommResult.response);
             try {
               // A plain video is checked against "limit"/"current". A video with a Base_video is
               // checked against the marking-video pair. For example, limit 10 and current 10
@@ -601,7 +601,7 @@ namespace QuadaNor.ViewModel {
     /// </summary>
     private void Sync2() {
       IxranexManual[] invalidManuals = null;
-      ((MainWindow)View).GaSendEvent(((MainWindow)View).ScreenName, "Sync", null, 0);
+            View.GaSendEvent(View.ScreenName, "Sync", null, 0);
       if (tooManySteps(ref invalidManuals)) {
         string msg0 = Resources.MessageTooManySteps;
         string msg1 = "";

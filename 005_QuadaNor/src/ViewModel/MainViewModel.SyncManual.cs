@@ -55,7 +55,7 @@ namespace QuadaNor.ViewModel
 
             if (syncItem.OpType == SyncOpType.CreatedInLocal)
             {
-                syncItem.CommResult = CommService.getSvc().CreateManual(synclocalManual, (int) synclocalManual.RoomId, skipMediaItem);
+                syncItem.CommResult = CommService.getSvc().CreateManual(synclocalManual, synclocalManual.RoomId, skipMediaItem);
                 if (isResultOK(syncItem.CommResult))
                 {
                     //Video ref
@@ -292,7 +292,7 @@ namespace QuadaNor.ViewModel
                     {
                         if (serverSteps.Search(item.Id) == null)
                         {
-                            CommServiceResult cResult = CommService.getSvc().CreateStep(item, (int) local.Id,SkipMediaItem.None);
+                            CommServiceResult cResult = CommService.getSvc().CreateStep(item, local.Id,SkipMediaItem.None);
                             if (isResultOK(cResult))
                             {
                                 JObject newStepObj = IxranexBaseModel.getJObject(cResult.response);
@@ -317,7 +317,7 @@ namespace QuadaNor.ViewModel
                         {
                             if (local.Steps[indexIndex].Id > 0)
                             {
-                                var cresult = CommService.getSvc().UpdateStepIndex(local.Steps[indexIndex], (int) local.Id, indexIndex);
+                                var cresult = CommService.getSvc().UpdateStepIndex(local.Steps[indexIndex], local.Id, indexIndex);
                                 if (!isResultOK(cresult))
                                     errCResult = cresult;
                                 isAllIndexSucceeded &= isResultOK(cresult);
@@ -554,7 +554,7 @@ namespace QuadaNor.ViewModel
                     {
                         if (local.Steps[indexIndex].Id > 0)
                         {
-                            var cresult = CommService.getSvc().UpdateStepIndex(local.Steps[indexIndex], (int) local.Id, indexIndex);
+                            var cresult = CommService.getSvc().UpdateStepIndex(local.Steps[indexIndex], local.Id, indexIndex);
                             if (!isResultOK(cresult))
                                 errCResult = cresult;
                             isAllIndexSucceeded &= isResultOK(cresult);
@@ -629,7 +629,7 @@ namespace QuadaNor.ViewModel
         {
             // The family id is sent as an integer string, matching the edit-mode fetch used
             // elsewhere.
-            syncItem.CommResult = CommService.getSvc().GetManual(((int) local.FamilyId).ToString(), "edit");
+            syncItem.CommResult = CommService.getSvc().GetManual(local.FamilyId.ToString(), "edit");
             if (isResultOK(syncItem.CommResult))
             {
                 var serverContents = syncItem.CommResult.response;
@@ -698,7 +698,7 @@ namespace QuadaNor.ViewModel
                         {
                             if (SelectedManual == local)
                             {
-                                RoomChange((int) local.RoomId);
+                                RoomChange(local.RoomId);
                             }
                             else if ((SelectedRoom != null) && (SelectedRoom.Id != 0) && (SelectedRoom.Id != local.RoomId))
                             {
@@ -833,7 +833,7 @@ namespace QuadaNor.ViewModel
             {
                 if (child.ItemType == SyncItemType.Cover)
                 {
-                    retItem = child as SyncItem;
+                    retItem = child;
                     break;
                 }
             }
@@ -858,7 +858,7 @@ namespace QuadaNor.ViewModel
                     if (cstep != null)
                         if (cstep.Id == step.Id)
                         {
-                            retItem = child as SyncItem;
+                            retItem = child;
                             break;
                         }
                 }

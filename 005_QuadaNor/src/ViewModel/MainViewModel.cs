@@ -44,7 +44,7 @@ namespace QuadaNor.ViewModel
                     if (clip.Id <= 0)
                     {
                         Clipboards.Remove(clip);
-                        handleRemovedVideos(clip as IxranexStep);
+                        handleRemovedVideos(clip);
                     }
                     else if (IsNetworkAvailable)
                     {
@@ -78,7 +78,7 @@ namespace QuadaNor.ViewModel
                         else if (isResultOK(result))
                         {
                             Clipboards.Remove(clip);
-                            handleRemovedVideos(clip as IxranexStep);
+                            handleRemovedVideos(clip);
                         }
                         else if (result != null && result.ex != null)
                         {
@@ -117,7 +117,7 @@ namespace QuadaNor.ViewModel
                     {
                         ClipDeleted.Add(clip);
                         Clipboards.Remove(clip);
-                        handleRemovedVideos(clip as IxranexStep);
+                        handleRemovedVideos(clip);
                     }
                 }
                 else if ((arg as ListBoxItem).Content is IxranexStep)
