@@ -102,12 +102,6 @@ namespace ImageEditLib
         // Specify the position of the adorner part
         protected override Size ArrangeOverride(Size finalSize)
         {
-            double desiredWidth = AdornedElement.DesiredSize.Width;
-            double desiredHeight = AdornedElement.DesiredSize.Height;
-            double adornerWidth = this.DesiredSize.Width;
-            double adornerHeight = this.DesiredSize.Height;
-
-
             // Each thumb gets a 200×200 rect centred on its end point in the line's local
             // coordinates.
             pos1.Arrange(new Rect(element.X1 - 100, element.Y1 - 100, 200, 200));

@@ -313,9 +313,6 @@ namespace QuadaNor {
         /// of other versions; each failure is ignored so one locked folder does not stop the rest.
         /// </summary>
         public void deleteOldUserConfig(string curUserConfig) {
-            var version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
-            string sVersion = version.ToString();
-
             FileInfo fi = new FileInfo(curUserConfig);
 
             DirectoryInfo curDirInfo = fi.Directory;

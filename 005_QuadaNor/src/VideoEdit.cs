@@ -973,8 +973,6 @@ namespace QuadaNor
         /// </summary>
         public void addMarking(VideoMarking marking)
         {
-            TimeSpan zero = TimeSpan.FromMilliseconds(0);
-
             // ListVideoMarking
             if (ListVideoMarking.Count == 0)
             {
@@ -1053,7 +1051,6 @@ namespace QuadaNor
             int n = ListVideoMarking.IndexOf(marking);
             if (n >= 0)
             {
-                var old = marking.Duration;
                 VideoMarking p = marking;
                 for (int i = n + 1; i < ListVideoMarking.Count; i++)
                 {

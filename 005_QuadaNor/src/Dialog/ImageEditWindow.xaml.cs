@@ -2345,7 +2345,6 @@ namespace QuadaNor.Dialog
                 // palette is then clamped into the overlay.
                 double y = Canvas.GetTop(myCanvas.SelectedElement);
                 double x = Canvas.GetLeft(myCanvas.SelectedElement);
-                double w = myCanvas.SelectedElement.ActualWidth;
                 double h = myCanvas.SelectedElement.ActualHeight;
                 System.Windows.Point pElement = new System.Windows.Point(x, y + h);
                 System.Windows.Point pScreen = myCanvas.PointToScreen(pElement);

@@ -1579,7 +1579,6 @@ namespace QuadaNor.Dialog
         }
         void playing()
         {
-            TimeSpan dur = videoEdit.TotalDuration;
             MediaPlayer player = videoEdit.MediaPlayer;
             TimeSpan pos = player.Position;
             if (inMarking == true)
@@ -1755,7 +1754,6 @@ namespace QuadaNor.Dialog
         void onDragDeltaM(object sender, DragDeltaEventArgs e)
         {
             Border thumb = (sender as Thumb).Parent as Border;
-            double loc = Canvas.GetLeft(thumb);
             double cWidth = thumb.Width;
             double c = thumb.Width + e.HorizontalChange;
             // The bar is kept between one second and MaxMarkingLen seconds at the current zoom; at
@@ -1801,7 +1799,6 @@ namespace QuadaNor.Dialog
             VideoMarking current = videoEdit.CurrentMarking;
             if (current != null)
             {
-                Border thumb = current.Border;
                 videoEdit.recalc(current);
                 gridTimeLine.Width = videoEdit.TotalDuration.TotalSeconds * zoom * oneSec;
 
@@ -1998,7 +1995,6 @@ namespace QuadaNor.Dialog
         /// </summary>
         private void redrawTimeLine()
         {
-            Canvas cnv = this.canvasTimeLine;
             this.gridTimeLine.Width = videoEdit.TotalDuration.TotalSeconds * zoom * oneSec;
             if (!thumbDragged)
             {
