@@ -151,5 +151,25 @@ namespace QuadaNor.Tests
             Assert.True(renumbered);
             Assert.Equal(2, first.StepNo);
         }
+
+        // The image download queue serves by priority; clearing a priority moves its items to the
+        // background queue, and clearing None, which has no queue, leaves everything in place.
+        [Fact]
+        public void ClearingAPriorityMovesItsDownloadsToTheBackground()
+        {
+            MyBlockingQueue queue = new MyBlockingQueue();
+            ImageDownloadToken low = new ImageDownloadToken(ImageKind.Thumbnail, ImagePriority.Low, null);
+            ImageDownloadToken high = new ImageDownloadToken(ImageKind.Thumbnail, ImagePriority.Heigh, null);
+            queue.Enqueue(ImagePriority.Low, low);
+            queue.Enqueue(ImagePriority.Heigh, high);
+
+            queue.Clear(ImagePriority.None);
+            queue.Clear(ImagePriority.Heigh);
+
+            Assert.Equal(2, queue.Count);
+            Assert.Same(low, queue.Dequeue());
+            Assert.Same(high, queue.Dequeue());
+            Assert.Equal(ImagePriority.Background, high.priority);
+        }
     }
 }

@@ -364,8 +364,9 @@ namespace QuadaNor {
                     , ref res)) {
                     Properties.Settings.Default.LastGroupID = dialog.GroupID;
                     Properties.Settings.Default.LastCheckInID= dialog.CheckInID;
-                    var md5 = MD5.Create();
-                    var hashed = md5.ComputeHash(Encoding.UTF8.GetBytes(dialog.Password));
+                    // The setting holds the random salt, then the salted PBKDF2 hash, as hex.
+                    var pbkdf2 = new Rfc2898DeriveBytes(dialog.Password, 16, 10000, HashAlgorithmName.SHA256);
+                    var hashed = pbkdf2.Salt.Concat(pbkdf2.GetBytes(32)).ToArray();
                     StringBuilder sb = new StringBuilder();
                     for (var j=0;j<hashed.Length;j++) {
                         sb.Append(hashed[j].ToString("x2"));

@@ -102,8 +102,8 @@ namespace QuadaNor
                 err = sbErr.ToString();
                 sbLog = null;
                 sbErr = null;
-                // Reading the exit code after end of stream assumes the process has exited or soon
-                // will.
+                // End of stream can come before the process has exited, so it is waited for before
+                // the exit code is read.
                 process.WaitForExit();
                 ExitCode = process.ExitCode;
                 Progress = 100;

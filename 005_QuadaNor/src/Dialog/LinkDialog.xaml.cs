@@ -115,11 +115,14 @@ namespace QuadaNor.Dialog
                         ixranexLink.Id = -1;
                         IxranexLink newLink = linkDialog.AddNewLink();
                         linkDialog.SelectLink(newLink);
-                        // Assumes AddNewLink has already flushed layout so the container exists; a
-                        // null container would make cp2 null.
+                        // The container can still be missing in a long virtualized list; the new row
+                        // then keeps its default template, as in AddNewLink.
                         ListBoxItem listBoxItem = linkDialog.listbox.ItemContainerGenerator.ContainerFromItem(newLink) as ListBoxItem;
-                        ContentPresenter cp2 = this.FindVisualChild<ContentPresenter>(listBoxItem);
-                        cp2.ContentTemplate = (linkType == LinkType.Manual) ? ManualDataTemplate : UrlDataTemplate;
+                        if (listBoxItem != null)
+                        {
+                            ContentPresenter cp2 = this.FindVisualChild<ContentPresenter>(listBoxItem);
+                            cp2.ContentTemplate = (linkType == LinkType.Manual) ? ManualDataTemplate : UrlDataTemplate;
+                        }
                     }
                 }
             }

@@ -128,8 +128,8 @@ namespace QuadaNor.Model
                     q = queueHeigh;
                     break;
             }
-            // The queue is picked and its count read before _lock2 is taken.
-            if (q.Count > 0)
+            // The queue is picked and its count read before _lock2 is taken. None has no queue.
+            if (q != null && q.Count > 0)
             {
                 lock (_lock2)
                 {

@@ -153,6 +153,8 @@ namespace QuadaNor.ViewModel {
               RoomChange(origManual.RoomId);
             } else if (SelectedRoom != null && SelectedRoom.Id != 0 && SelectedRoom.Id != origManual.RoomId) {
               Manuals.Remove(origManual);
+            } else if (SelectedRoom != null && SelectedRoom.Id != 0 && SelectedRoom.Id == origManual.RoomId) {
+              Manuals.Add(origManual);
             }
           }
           // The previous video is handled after the copy, because Copy may replace
